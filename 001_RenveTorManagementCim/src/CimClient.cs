@@ -443,7 +443,7 @@ public sealed class CimClient : IDisposable
         {
             // The COM interface pointer obtained here holds its own reference, which the finally
             // block gives back.
-            nint punk = WmiInterop.Cw.GetOrCreateComInterfaceForObject(services, CreateComInterfaceFlags.None);
+            nint punk = WmiInterop.ComWrappers.GetOrCreateComInterfaceForObject(services, CreateComInterfaceFlags.None);
             try
             {
                 WmiInterop.CoSetProxyBlanket(punk, RPC_C_AUTHN_WINNT, RPC_C_AUTHZ_NONE, 0, RPC_C_AUTHN_LEVEL_PKT_PRIVACY, RPC_C_IMP_LEVEL_IMPERSONATE, 0, EOAC_NONE);
@@ -464,7 +464,7 @@ public sealed class CimClient : IDisposable
         // RPC_C_AUTHN_WINNT + RPC_C_AUTHN_LEVEL_PKT_PRIVACY (6) + RPC_C_IMP_LEVEL_IMPERSONATE (3).
         try
         {
-            nint punk = WmiInterop.Cw.GetOrCreateComInterfaceForObject(services, CreateComInterfaceFlags.None);
+            nint punk = WmiInterop.ComWrappers.GetOrCreateComInterfaceForObject(services, CreateComInterfaceFlags.None);
             try
             {
                 WmiInterop.CoSetProxyBlanket(punk, RPC_C_AUTHN_WINNT, RPC_C_AUTHZ_NONE, 0, RPC_C_AUTHN_LEVEL_PKT_PRIVACY, RPC_C_IMP_LEVEL_IMPERSONATE, 0, EOAC_NONE);

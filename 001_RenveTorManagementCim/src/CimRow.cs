@@ -187,7 +187,7 @@ public sealed class CimRow : IDisposable
                     }
                     catch (Exception ex)
                     {
-                        System.Console.Error.WriteLine($"[CimRow] ToObject({name}, vt=0x{variant.vt:X4}): {ex.GetType().Name}: {ex.Message}");
+                        System.Console.Error.WriteLine($"[CimRow] ToObject({name}, vt=0x{variant.VarType:X4}): {ex.GetType().Name}: {ex.Message}");
                     }
                 }
 

@@ -155,7 +155,7 @@ public sealed partial class AgentAuditSink
         Emit($"agent_ps_session_{SafeAction(tool["powershell_session_".Length..])}", fields);
     }
 
-    public void PowerShellSessionReplay(string requestId, string sessionId, long? sinceSeq, bool ok, string? source, string? error)
+    public void PowerShellSessionReplay(string requestId, string sessionId, long? sinceSeq, bool ok, string? source, string? error = null)
     {
         var fields = new JsonObject
         {

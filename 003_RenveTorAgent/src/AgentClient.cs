@@ -509,7 +509,7 @@ public sealed class AgentClient : IAsyncDisposable
             Type: "session:join",
             Role: "agent",
             SessionCode: _sessionCode.ToUpperInvariant(),
-            Hostname: $"{Environment.MachineName} C# agent",
+            Label: $"{Environment.MachineName} C# agent",
             Platform: $"win32/{Environment.OSVersion.Version}"
         );
         await SendAsync(joinMsg, ct).ConfigureAwait(false);
@@ -880,10 +880,10 @@ public sealed class AgentClient : IAsyncDisposable
     {
         var header = new MuxHeader(
             (uint)(payload?.Length ?? 0), channel, flags,
-            fromPeerIdx: _muxAgentPeerIdx, toPeerIdx: toPeerIdx, streamId: streamId,
-            pluginId: pluginId,
-            routingScope: routingScope,
-            targetOperatorId: targetOperatorId);
+            FromPeerIdx: _muxAgentPeerIdx, ToPeerIdx: toPeerIdx, StreamId: streamId,
+            PluginId: pluginId,
+            RoutingScope: routingScope,
+            TargetOperatorId: targetOperatorId);
         try
         {
             SendMux(new MuxFrame(header, payload));

@@ -6,8 +6,6 @@ namespace RenveTor.Agent;
 
 public sealed partial class MessageRouter : IDisposable
 {
-    private long _lastVideoChunkTsUs;
-
     private async Task OnToolRequestAsync(JsonElement root)
     {
         if (!_sessionJoined)
@@ -232,8 +230,8 @@ public sealed partial class MessageRouter : IDisposable
         }
     }
 
-    private static object PluginResultEnvelope(string op, string? requestId, bool ok, object? payload, string? error)
-        => WsMessages.PluginAdminResult(op, requestId, ok, payload, error);
+    private static object PluginResultEnvelope(string op, string? requestId, bool ok, object? data, string? error)
+        => WsMessages.PluginAdminResult(op, requestId, ok, data, error);
 
     private void OnInput(JsonElement root)
     {

@@ -1,18 +1,9 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RenveTor.Agent.Remediation;
-using RenveTor.Agent.Interactive;
 using RenveTor.Agent.Tray;
-using RenveTor.Agent.CodexWorker;
-using RenveTor.Agent.SecretPrompt;
-using RenveTor.Agent.RemoteDiagnostics;
 using RenveTor.Agent.Shadow;
-using RenveTor.Agent.Updates;
-using RenveTor.Agent.Wake;
-using RenveTor.Management;
 using RenveTor.Plugin.Abstractions;
-using RenveTor.Relay.Protocol;
 
 namespace RenveTor.Agent;
 
@@ -597,7 +588,10 @@ public sealed partial class MessageRouter : IDisposable
     /// Équivaut à <c>HostEnforcementPolicy.AsAccessTuple</c>.
     /// </summary>
     private (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) ReadAccessPolicyFromRegistry()
-        => _hostPolicy.AsAccessTuple();
+    {
+        var (view, control, timeout, action, privacy, privacyConsent, block, (blockRequiresPrivacy, powerHold)) = _hostPolicy.AsAccessTuple();
+        return (view, control, timeout, action, privacy, privacyConsent, block, blockRequiresPrivacy, powerHold);
+    }
 
     private static int? ReadIntFromRegistry(Microsoft.Win32.RegistryKey key, string name)
     {

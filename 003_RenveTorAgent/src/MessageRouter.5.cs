@@ -615,6 +615,10 @@ public sealed partial class MessageRouter : IDisposable
         return Math.Clamp(v, min, max);
     }
 
+    /// <summary>Interrupteur booléen des réglages (scope Video, où se range RWS_E2E_ENCRYPTION) ; défaut si absent ou illisible.</summary>
+    private static bool EnvFlag(string name, bool defaultValue)
+        => WindowsRuntimeSettings.GetBool("Video", name, defaultValue);
+
     /// <summary>Lit un entier (nombre ou chaîne) et le borne à [min, max] ; fallback si absent ou invalide.</summary>
     internal static int GetJsonInt(JsonElement el, string name, int fallback, int min, int max)
     {

@@ -112,7 +112,7 @@ public sealed partial class MessageRouter : IDisposable
     private readonly WebRtcBridgeClient? _webRtcBridge;
     private readonly RdpTunnelClient _rdpTunnel;
     private readonly FileTransferManager? _fileTransfer;
-    private readonly static bool E2eEnabledSetting = EnvFlag("RWS_E2E_ENABLED", defaultValue: true);
+    private readonly static bool E2eEnabledSetting = EnvFlag("RWS_E2E_ENCRYPTION", defaultValue: true);
     private static readonly bool SecureDesktopCaptureEnabled;
     // Phase F3 — buffer du dernier video:start payload (clés exportées,
     // session parameters) pour rejouer au subscribe tardif d'un opérateur.
@@ -306,20 +306,20 @@ public sealed partial class MessageRouter : IDisposable
 
         // Sous-manager des abonnements live panels.
         _subscriptions = new SubscriptionManager(
-            execute: async (toolName, paramsEl) =>
+            invokePlugin: async (toolName, paramsEl) =>
             {
                 // Native AOT — pas de ToDictionary() ici, le params est forwardé tel quel.
                 var r = await dispatcher.ExecuteAsync(toolName, paramsEl, Guid.NewGuid().ToString()).ConfigureAwait(false);
                 return (r.Ok, r.Result, r.Error);
             },
-            send: msg =>
+            sendToOperator: msg =>
             {
                 // Native AOT — sérialisation via AgentJsonContext source-gen.
                 send(SerializePayload(msg));
                 return Task.CompletedTask;
             },
-            videoStreamingActive: () => _videoStreamingWanted,
-            videoActiveMinIntervalMs: VideoActiveMinIntervalMs);
+            isVideoStreaming: () => _videoStreamingWanted,
+            minimumIntervalMs: VideoActiveMinIntervalMs);
 
         // Forward les events video.* du Helper (via HelperClient)
         _helper.OnEvent += (name, data) => OnVideoSourceEvent(_helper, name, data);
@@ -845,43 +845,16 @@ public sealed partial class MessageRouter : IDisposable
         });
     }
 
-    // Replay export : jouer la session terminal côté UTILISATEUR interactif, pas SYSTEM.
-    // Sans la délégation, agent:ps_session_replay répondait "no.output" ou
-    // "failed" car le transcript côté PS host SYSTEM
-    // ne voit pas le scrollback de la console live de l'utilisateur.
+    // Replay de session terminal : chaque requête est traitée dans sa propre task par le
+    // handler complet (PowerShellHost, puis Helper, puis PluginHost).
 
     private void FanOutReplay(JsonElement root, bool isCli)
     {
-        // A missing requestId or sessionId becomes an empty string rather than aborting the
-        // replay.
-        var requestId = root.TryGetProperty("requestId", out var r) ? r.GetString() ?? "" : "";
-        var sessionId = root.TryGetProperty("sessionId", out var s) ? s.GetString() ?? "" : "";
-        var resultType = isCli ? "cli:session:replay:result" : "ps:session:replay:result";
-
-        // Scrollback + export proviennent tous les deux du helper UI interactif.
         Task.Run(async () =>
         {
-            // direct=true : le replay export DOIT être déverrouillé sur ce parcours — il n'existe
-            // pas d'autre chemin qui révèle le scrollback côté utilisateur.
-            var helperResult = await _helper.CallAsync(resultType.Replace(':', '.'), new JsonObject
-            {
-                ["requestId"] = requestId,
-                ["sessionId"] = sessionId,
-                ["direct"] = true,
-            }).ConfigureAwait(false);
-
-            _sendJsonLegacy(SerializePayload(new AgentSocket<UnknownPayload>
-            {
-                Family = isCli ? AgentSocket.FamilyCli : AgentSocket.FamilyPs,
-                Type = AgentSocket.TypeSession,
-                Op = AgentSocket.OpReplayResult,
-                Id = requestId,
-                SessionId = sessionId,
-                Payload = new UnknownPayload(),
-                Result = new ReplaySessionResult { Raw = helperResult.Clone() },
-            }));
-
-            _log.Info($"[router] {resultType} → forwarded to UI helper requestId={requestId}");
+            // Exceptions are logged here because nothing observes the Task.Run result.
+            try { await (isCli ? OnCliSessionReplayAsync(root) : OnPsSessionReplayAsync(root)).ConfigureAwait(false); }
+            catch (Exception ex) { _log.Error($"[router] {(isCli ? "cli" : "ps")}:session:replay threw: {ex.Message}"); }
         });
     }
 

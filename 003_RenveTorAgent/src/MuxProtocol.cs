@@ -413,3 +413,38 @@ public sealed class MuxFrame
         }
     }
 }
+
+public enum MuxChannelId : ushort
+{
+    Control,
+    Video,
+    Input,
+    Audio,
+    File,
+    PluginData,
+    PluginControl,
+    Rdp,
+    Chat,
+    Metrics,
+    Upgrade
+}
+
+[Flags]
+public enum MuxFlags : ushort
+{
+    None = 0,
+    Keyframe = 1
+}
+
+public enum MuxRoutingScope : byte
+{
+    UnicastPeer
+}
+
+public enum MuxDeliveryClass
+{
+    ReliableControl,
+    ReliableData,
+    Bulk,
+    DroppableRealtime
+}

@@ -3,8 +3,98 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using RenveTor.Shared;
 
 namespace RenveTor.Agent;
+
+/// <summary>
+/// Point d'entrée : <c>RenveTor.Agent &lt;code-session&gt;</c>. Relais, jeton, dossier des plugins
+/// et chemins des processus compagnons sont lus par <see cref="WindowsRuntimeSettings"/> ; un
+/// compagnon sans chemin configuré n'est pas lancé.
+/// </summary>
+public static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        var log = Logger.Instance;
+        var relayUrl = WindowsRuntimeSettings.GetString("Agent", "RWS_AGENT_RELAY_URL", "AgentRelayUrl")
+            ?? WindowsRuntimeSettings.GetString("Host", "RWS_RELAY_URL", "RelayUrl");
+        if (args.Length < 1 || relayUrl is null)
+        {
+            Console.Error.WriteLine("usage: RenveTor.Agent <session-code>   (RWS_AGENT_RELAY_URL ou RWS_RELAY_URL requis)");
+            return 2;
+        }
+        var sessionCode = args[0];
+        var token = WindowsRuntimeSettings.GetString("Host", "RWS_INSTALL_TOKEN", "", "InstallToken");
+        var pluginsDir = WindowsRuntimeSettings.GetString("Agent", "RWS_PLUGINS_DIR",
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RenveTor", "plugins"), "PluginsDir");
+        var helperExe = WindowsRuntimeSettings.GetString("Agent", "RWS_HELPER_EXE_PATH", "HelperExePath") ?? "";
+        var pluginHostExe = WindowsRuntimeSettings.GetString("Agent", "RWS_PLUGINHOST_EXE_PATH", "PluginHostExePath") ?? "";
+
+        using var cts = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
+
+        AgentClient? client = null;
+        void SendText(byte[] json)
+        {
+            // Après mux.ready:ack, le JSON de contrôle passe par le canal MUX CONTROL.
+            if (client is null) return;
+            if (client.MuxReady) client.SendMux(MuxChannelId.Control, json);
+            else client.SendJson(json);
+        }
+
+        using var helper = new HelperClient(helperExe);
+        using var pluginHost = new PluginHostManager(pluginHostExe, helperExe, pluginsDir, SendText, helper);
+        var dispatcher = new ToolDispatcher(new BuiltinTools(), pluginHost);
+        var audit = new AgentAuditSink(SendText);
+        using var router = new MessageRouter(
+            SendText, dispatcher, pluginHost, helper,
+            sendBinary: (frame, keyframe) => client?.SendBinary(frame, keyframe),
+            sendBinaryPooled: (buffer, length, keyframe) => client?.SendBinaryPooled(buffer, length, keyframe),
+            sendBinaryReliable: frame => client?.SendBinaryReliable(frame),
+            audit: audit,
+            sendJsonLegacy: json => client?.SendJson(json));
+        router.SetSessionCode(sessionCode);
+
+        async Task OnMessage(JsonDocument doc)
+        {
+            if (doc.RootElement.TryGetProperty("type", out var type) && type.ValueKind == JsonValueKind.String
+                && type.GetString() == "session:joined")
+            {
+                client!.MarkSessionJoined();
+                audit.MarkSessionReady();
+            }
+            await router.HandleAsync(doc).ConfigureAwait(false);
+        }
+
+        client = new AgentClient(relayUrl, sessionCode, token, OnMessage,
+            onBinary: router.HandleBinary,
+            onTlsInspection: router.NotifyTlsInspection,
+            onMuxFrame: async frame =>
+            {
+                if (!MuxProtocol.IsJsonPayloadChannel(frame.Header.ChannelId))
+                {
+                    router.HandleBinary(frame.Payload);
+                    return;
+                }
+                if (!MuxProtocol.TryParseJsonPayload(frame, out var doc, out var error) || doc is null)
+                {
+                    log.Warn($"[mux] payload JSON invalide : {error}");
+                    return;
+                }
+                router.MarkIncomingMuxToolRequest(doc);
+                await OnMessage(doc).ConfigureAwait(false);
+            });
+        client.OnWsDetached = audit.MarkSessionDetached;
+
+        helper.Start();
+        pluginHost.Start();
+        log.Info($"[agent] démarrage session={sessionCode} relais={relayUrl}");
+        await client.RunAsync(cts.Token).ConfigureAwait(false);
+        await client.DisposeAsync().ConfigureAwait(false);
+        return 0;
+    }
+}
 
 public sealed record InputRequest(string Method, JsonNode Params);
 public sealed record PsHostInfo(int Port, string Path);

@@ -34,3 +34,30 @@ public sealed record PluginResultPayload(
     bool Ok,
     object? Result,
     string? Error);
+
+/// <summary>
+/// Body of ps:session:replay / cli:session:replay; SinceSeq absent means the whole history.
+/// </summary>
+public sealed record PsSessionReplayPayload(
+    string RequestId,
+    string SessionId,
+    long? SinceSeq);
+
+/// <summary>
+/// Body of control:plugin:unload: one PluginId, or All.
+/// </summary>
+public sealed record PluginUnloadPayload(
+    string? PluginId,
+    bool All,
+    bool Force);
+
+public sealed record PluginSnapshotPayload(
+    string? RequestId);
+
+/// <summary>
+/// Body of control:tool:request: the tool, its parameters and the request id its result carries.
+/// </summary>
+public sealed record PluginInvokePayload(
+    string RequestId,
+    string Tool,
+    System.Text.Json.JsonElement Params);

@@ -45,13 +45,13 @@ internal sealed class RdsLoopbackManager : IDisposable
     {
         if (string.IsNullOrEmpty(creds.Username) || string.IsNullOrEmpty(creds.Password))
         {
-            return new ShadowResult(Ok: false, Error: "credential_missing");
+            return ShadowResult.Failed("credential_missing");
         }
 
         var exePath = ResolveExePath();
         if (exePath is null || !File.Exists(exePath))
         {
-            return new ShadowResult(Ok: false, Error: "rds_client_introuvable");
+            return ShadowResult.Failed("rds_client_introuvable");
         }
 
         // Enregistrer TOUS les sessionId existants AVANT de spawner, pour ne retenir
@@ -89,7 +89,7 @@ internal sealed class RdsLoopbackManager : IDisposable
         catch (Exception ex)
         {
             _log.Warn($"[rds-loopback] échec spawn renvetor-rds-client.exe: {ex.Message}");
-            return new ShadowResult(Ok: false, Error: $"spawn_failed:{ex.Message}");
+            return ShadowResult.Failed($"spawn_failed:{ex.Message}");
         }
 
         // SessionId starts at -1 and is only set once resolution has run, so Stop logs -1 for a
@@ -160,7 +160,7 @@ internal sealed class RdsLoopbackManager : IDisposable
             if (!connectTcs.Task.Wait(ConnectTimeoutMs))
             {
                 KillEntry(shadowId);
-                return new ShadowResult(Ok: false, Error: "connect_timeout");
+                return ShadowResult.Failed("connect_timeout");
             }
 
             // Result cannot block here because the Wait above returned true.
@@ -168,7 +168,7 @@ internal sealed class RdsLoopbackManager : IDisposable
             if (!ok)
             {
                 KillEntry(shadowId);
-                return new ShadowResult(Ok: false, Error: error ?? "connect_failed");
+                return ShadowResult.Failed(error ?? "connect_failed");
             }
 
             // Résoudre le sessionId NOUVEAU post-connected (vs pré-spawn). Si plusieurs
@@ -191,17 +191,13 @@ internal sealed class RdsLoopbackManager : IDisposable
 
             // A session that could not be resolved still returns Ok=true with SessionId -1; the
             // caller must check SessionId before capturing.
-            return new ShadowResult(
-                Ok: true,
-                ShadowId: shadowId,
-                Error: null,
-                SessionId: newSessionId);
+            return ShadowResult.OkSession(shadowId, newSessionId);
         }
         catch (Exception ex)
         {
             _log.Warn($"[rds-loopback] erreur Start: {ex.Message}");
             KillEntry(shadowId);
-            return new ShadowResult(Ok: false, Error: ex.Message);
+            return ShadowResult.Failed(ex.Message);
         }
     }
 
