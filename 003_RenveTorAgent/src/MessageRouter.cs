@@ -383,7 +383,7 @@ public sealed partial class MessageRouter : IDisposable
                         // buffer pooled via ArrayPool, pas d'alloc GC par chunk.
                         var nalu = Convert.FromBase64String(base64);
                         var (buf, len) = BuildVideoChunkFramePooled(nalu, tsUs, keyframe);
-                        _sendBinaryPooled(buf, len, true);
+                        _sendBinaryPooled(buf, len, keyframe);
                         // After a binary send the method returns so the same chunk is not also
                         // sent as JSON.
                         return;
@@ -458,7 +458,7 @@ public sealed partial class MessageRouter : IDisposable
             if (_sendBinaryPooled != null)
             {
                 var (buf, len) = BuildVideoChunkFramePooled(payload.Span, tsUs, keyframe);
-                _sendBinaryPooled(buf, len, /* useDataChannel */ true);
+                _sendBinaryPooled(buf, len, keyframe);
             }
             else
             {

@@ -1,0 +1,201 @@
+// STAND-IN for the relay server (a server that commands other machines): not a rebuild of it.
+// One agent at a time on ws(s)://<urls>/ws: checks the Bearer token, answers session:join for its
+// session code, optionally runs the MUX handshake, prints what the agent sends, and sends each
+// JSON line typed on standard input. Lines starting with ':' are commands:
+//   :fb <fileId> <path>   send the file as FB frames, from the last file:resume offset of that id
+// Files the agent sends (FB frames after its file:offer) are resumed, acked and written to --out.
+using System.Buffers.Binary;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+var app = builder.Build();
+var token = app.Configuration["token"] ?? "";
+var code = (app.Configuration["code"] ?? "").ToUpperInvariant();
+var mux = string.Equals(app.Configuration["mux"], "true", StringComparison.OrdinalIgnoreCase);
+var outDir = app.Configuration["out"] ?? Path.Combine(Path.GetTempPath(), "relay-standin");
+Directory.CreateDirectory(outDir);
+
+WebSocket? agent = null;
+var sendLock = new SemaphoreSlim(1, 1);
+var resumeOffsets = new System.Collections.Concurrent.ConcurrentDictionary<string, long>();
+var downloads = new Dictionary<string, string?>();
+var lastFrames = new HashSet<string>();
+
+async Task Send(byte[] data, WebSocketMessageType type)
+{
+    var ws = agent;
+    if (ws is not { State: WebSocketState.Open }) { Console.WriteLine("!! no agent connected"); return; }
+    await sendLock.WaitAsync();
+    try { await ws.SendAsync(data, type, true, CancellationToken.None); }
+    finally { sendLock.Release(); }
+}
+
+Task SendJson(object obj) => Send(JsonSerializer.SerializeToUtf8Bytes(obj), WebSocketMessageType.Text);
+
+app.UseWebSockets();
+app.Map("/ws", async context =>
+{
+    if (!context.WebSockets.IsWebSocketRequest) { context.Response.StatusCode = 400; return; }
+    if (context.Request.Headers.Authorization.ToString() != "Bearer " + token)
+    {
+        Console.WriteLine("!! refused: bad or missing Bearer token");
+        context.Response.StatusCode = 401;
+        return;
+    }
+    using var ws = await context.WebSockets.AcceptWebSocketAsync();
+    agent = ws;
+    Console.WriteLine("== agent connected");
+    var buffer = new byte[1 << 20];
+    var message = new MemoryStream();
+    try
+    {
+        while (ws.State == WebSocketState.Open)
+        {
+            var result = await ws.ReceiveAsync(buffer, context.RequestAborted);
+            if (result.MessageType == WebSocketMessageType.Close) break;
+            message.Write(buffer, 0, result.Count);
+            if (!result.EndOfMessage) continue;
+            var data = message.ToArray();
+            message.SetLength(0);
+            if (result.MessageType == WebSocketMessageType.Text) await OnText(Encoding.UTF8.GetString(data));
+            else await OnBinary(data);
+        }
+    }
+    catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { }
+    Console.WriteLine("== agent disconnected");
+});
+
+async Task OnText(string text)
+{
+    Console.WriteLine("<< " + text);
+    using var doc = JsonDocument.Parse(text);
+    var root = doc.RootElement;
+    var type = root.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null;
+    switch (type)
+    {
+        case "session:join":
+            var asked = root.GetProperty("sessionCode").GetString();
+            if (asked == code)
+            {
+                await SendJson(new { type = "session:joined", sessionCode = code });
+                if (mux) await SendJson(new { type = "mux.handshake", version = 1, agentPeerIndex = 1, maxPayloadBytes = 1 << 20 });
+            }
+            else await SendJson(new { type = "session:error", error = "unknown_session", sessionCode = asked });
+            break;
+        case "mux.ready":
+            await SendJson(new { type = "mux.ready:ack" });
+            break;
+        case "file:offer":
+            // A download from the agent: take it from the start.
+            await SendJson(new { type = "file:resume", fileId = root.GetProperty("fileId").GetString(), ackedOffset = 0 });
+            File.Delete(Path.Combine(outDir, root.GetProperty("fileId").GetString() + ".bin"));
+            break;
+        case "file:resume":
+            resumeOffsets[root.GetProperty("fileId").GetString()!] = root.GetProperty("ackedOffset").GetInt64();
+            break;
+        case "file:done":
+            // The agent's text goes ahead of its binary frames: check once the last frame is in too.
+            downloads[root.GetProperty("fileId").GetString()!] = root.GetProperty("sha256").GetString();
+            CheckDownload(root.GetProperty("fileId").GetString()!);
+            break;
+    }
+}
+
+async Task OnBinary(byte[] data)
+{
+    if (data.Length >= 25 && data[0] == 'R' && data[1] == 'W' && data[2] == 'S' && data[3] == 0)
+    {
+        var channel = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(8, 2));
+        var flags = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(10, 2));
+        Console.WriteLine($"<< [bin] MUX channel={channel} flags=0x{flags:X} payload={data.Length - 25}");
+        // Channel 0 (CONTROL) carries the agent's JSON once MUX is ready.
+        if (channel == 0) await OnText(Encoding.UTF8.GetString(data, 25, data.Length - 25));
+        return;
+    }
+    if (data.Length >= 10 && data[0] == 'V' && data[1] == 'B')
+    {
+        long ts = 0;
+        for (var i = 4; i < 10; i++) ts = (ts << 8) | data[i];
+        Console.WriteLine($"<< [bin] VB keyframe={(data[3] & 1) != 0} encrypted={(data[3] & 2) != 0} ts={ts} payload={data.Length - 10} first={(data.Length > 10 ? data[10] : 0)}");
+        return;
+    }
+    if (data.Length >= 18 && data[0] == 'F' && data[1] == 'B')
+    {
+        var idLen = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(4, 2));
+        var offset = (long)BinaryPrimitives.ReadUInt64BigEndian(data.AsSpan(6, 8));
+        var len = (int)BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(14, 4));
+        var fileId = Encoding.UTF8.GetString(data, 18, idLen);
+        Console.WriteLine($"<< [bin] FB fileId={fileId} offset={offset} len={len} last={(data[3] & 1) != 0}");
+        await using (var fs = new FileStream(Path.Combine(outDir, fileId + ".bin"), FileMode.OpenOrCreate))
+        {
+            fs.Position = offset;
+            fs.Write(data, 18 + idLen, len);
+        }
+        await SendJson(new { type = "file:ack", fileId, ackedOffset = offset + len });
+        if ((data[3] & 1) != 0) { lastFrames.Add(fileId); CheckDownload(fileId); }
+        return;
+    }
+    Console.WriteLine($"<< [bin] {data.Length} bytes, magic={Convert.ToHexString(data.AsSpan(0, Math.Min(2, data.Length)))}");
+}
+
+void CheckDownload(string fileId)
+{
+    if (!lastFrames.Contains(fileId) || !downloads.TryGetValue(fileId, out var expected)) return;
+    lastFrames.Remove(fileId);
+    downloads.Remove(fileId);
+    var path = Path.Combine(outDir, fileId + ".bin");
+    var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
+    Console.WriteLine($"== received {path} sha256={sha} {(sha == expected ? "matches" : "DIFFERS")}");
+}
+
+async Task SendFileFrames(string fileId, string path)
+{
+    var bytes = await File.ReadAllBytesAsync(path);
+    var id = Encoding.UTF8.GetBytes(fileId);
+    long offset = resumeOffsets.GetValueOrDefault(fileId);
+    const int chunk = 256 * 1024;
+    do
+    {
+        var len = (int)Math.Min(chunk, bytes.Length - offset);
+        var frame = new byte[18 + id.Length + len];
+        frame[0] = (byte)'F'; frame[1] = (byte)'B'; frame[2] = 1;
+        frame[3] = (byte)(offset + len >= bytes.Length ? 1 : 0);
+        BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(4, 2), (ushort)id.Length);
+        BinaryPrimitives.WriteUInt64BigEndian(frame.AsSpan(6, 8), (ulong)offset);
+        BinaryPrimitives.WriteUInt32BigEndian(frame.AsSpan(14, 4), (uint)len);
+        id.CopyTo(frame, 18);
+        Array.Copy(bytes, offset, frame, 18 + id.Length, len);
+        await Send(frame, WebSocketMessageType.Binary);
+        offset += len;
+    } while (offset < bytes.Length);
+    Console.WriteLine($">> [bin] {fileId}: {bytes.Length} bytes sent as FB frames, sha256={Convert.ToHexStringLower(SHA256.HashData(bytes))}");
+}
+
+_ = Task.Run(async () =>
+{
+    string? line;
+    while ((line = Console.ReadLine()) != null)
+    {
+        line = line.Trim();
+        if (line.Length == 0) continue;
+        try
+        {
+            var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts[0] == ":fb" && parts.Length == 3) await SendFileFrames(parts[1], parts[2]);
+            else if (line.StartsWith(':')) Console.WriteLine("!! unknown command: " + line);
+            else
+            {
+                using var _ = JsonDocument.Parse(line);
+                await Send(Encoding.UTF8.GetBytes(line), WebSocketMessageType.Text);
+                Console.WriteLine(">> " + line);
+            }
+        }
+        catch (Exception ex) { Console.WriteLine("!! " + ex.Message); }
+    }
+});
+
+app.Run();
