@@ -36,6 +36,8 @@ async Task Send(byte[] data, WebSocketMessageType type)
 
 Task SendJson(object obj) => Send(JsonSerializer.SerializeToUtf8Bytes(obj), WebSocketMessageType.Text);
 
+// On Ctrl+C the agent's socket goes at once rather than holding the shutdown.
+app.Lifetime.ApplicationStopping.Register(() => agent?.Abort());
 app.UseWebSockets();
 app.Map("/ws", async context =>
 {
