@@ -570,6 +570,55 @@ public sealed partial class MessageRouter : IDisposable
         ClearVideoStreamingWantedIfUnconfirmed();
     }
 
+    // Sans video:start confirmé par la source, le flux n'est plus voulu : un nouveau start repart de zéro.
+    private void ClearVideoStreamingWantedIfUnconfirmed()
+    {
+        bool confirmed;
+        lock (_videoSubscribersLock) { confirmed = _lastVideoStartJson is not null; }
+        if (confirmed) return;
+        lock (_videoClientLock) { _videoStreamingWanted = false; }
+    }
+
+    // Abonné vidéo : "peer:<fromPeerId>" (purgé par session:state), sinon "op:<operatorId>", sinon vide.
+    private static string GetVideoSubscriberId(JsonElement root)
+    {
+        if (root.TryGetProperty("fromPeerId", out var p) && p.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(p.GetString()))
+            return "peer:" + p.GetString();
+        if (root.TryGetProperty("operatorId", out var o) && o.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(o.GetString()))
+            return "op:" + o.GetString();
+        return "";
+    }
+
+    // Avec un envoi binaire disponible, la source émet ses chunks en binaire (params.binaryVideo).
+    private JsonElement InjectBinaryVideoFlag(JsonElement root)
+    {
+        if (_sendBinaryPooled is null && _sendBinary is null) return root;
+        var msg = (JsonObject)ToJsonNode(root);
+        if (msg["params"] is JsonObject prms) prms["binaryVideo"] = true;
+        else msg["params"] = new JsonObject { ["binaryVideo"] = true };
+        return JsonSerializer.SerializeToElement(msg, AgentJsonContext.Default.JsonObject);
+    }
+
+    // Sonde la source avant un start : bureau sécurisé actif et capture non autorisée → video:error.
+    private async Task<bool> EnsureVideoStartAllowedAsync(HelperClient client, string source)
+    {
+        // Source non prête : la suite du start attend le ready et remonte l'erreur.
+        if (!client.IsReady || SecureDesktopCaptureEnabled) return true;
+        try
+        {
+            var probe = await client.CallAsync("capability.probe").ConfigureAwait(false);
+            if (!(probe.TryGetProperty("secureDesktop", out var sd) && sd.ValueKind == JsonValueKind.True)) return true;
+        }
+        catch (Exception ex)
+        {
+            _log.Warn($"[video] {source} : sonde avant start échouée : {ex.Message}");
+            return true;
+        }
+        _log.Warn($"[video] {source} start refusé : bureau sécurisé actif, capture non autorisée.");
+        EmitVideoError("secure_desktop", "Capture indisponible : bureau sécurisé actif.", "secure_desktop_capture_disabled");
+        return false;
+    }
+
     private async Task<bool> EnsureVideoClientReadyAsync(HelperClient client, string? action)
     {
         if (client.IsReady) return true;

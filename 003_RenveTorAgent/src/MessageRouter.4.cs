@@ -253,6 +253,36 @@ public sealed partial class MessageRouter : IDisposable
         }
     }
 
+    // ── view / control : mode de consentement de la politique (vue, contrôle) ──
+    // "never" : accordé sans invite ; sinon consent.request au Helper, délai selon la politique.
+    private async Task HandleViewOrControlAccessAsync(
+        string level,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        JsonElement? operatorEl)
+    {
+        var mode = level == "control" ? policy.Allowed : policy.Effective;
+        string decision = "approved", decidedBy = "policy";
+        if (!string.Equals(mode, "never", StringComparison.OrdinalIgnoreCase))
+        {
+            decision = await AskConsentAsync(level, policy, operatorEl).ConfigureAwait(false);
+            decidedBy = "user";
+        }
+        // Sans réponse dans le délai, seule la politique timeoutAction="approve" accorde.
+        bool approved = string.Equals(decision, "approved", StringComparison.OrdinalIgnoreCase)
+            || (string.Equals(decision, "timeout", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(policy.TimeoutAction, "approve", StringComparison.OrdinalIgnoreCase));
+        SetAccessConsent(level, approved);
+        _log.Info($"[router] access:request {level} → {(approved ? "granted" : "denied")} ({decidedBy}, mode={mode})");
+        _send(SerializeJsonObject(new JsonObject
+        {
+            ["type"]      = "access:decision",
+            ["level"]     = level,
+            ["state"]     = approved ? "granted" : "denied",
+            ["decidedBy"] = decidedBy,
+            ["reason"]    = decidedBy == "policy" ? "consent_not_required" : "consent_" + decision.ToLowerInvariant(),
+        }));
+    }
+
     /// <summary>
     /// Met à jour les flags <c>_viewApproved</c>/<c>_controlApproved</c> selon le level.
     /// <c>control</c> accordé implique <c>view</c> ; <c>view</c> retiré retire aussi
@@ -435,6 +465,16 @@ public sealed partial class MessageRouter : IDisposable
                   && policy.PrivacyConsentRequired;
         if (!needs) { return true; }
 
+        // Only "approved", in any case, grants consent.
+        return string.Equals(await AskConsentAsync(level, policy, operatorEl).ConfigureAwait(false), "approved", StringComparison.OrdinalIgnoreCase);
+    }
+
+    // consent.request au Helper ; renvoie sa décision ("approved", "denied", "timeout"...).
+    private async Task<string> AskConsentAsync(
+        string level,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        JsonElement? operatorEl)
+    {
         var p = new JsonObject
         {
             ["level"]         = level,
@@ -446,10 +486,9 @@ public sealed partial class MessageRouter : IDisposable
         };
 
         var resp = await _helper.CallAsync("consent.request", p).ConfigureAwait(false);
-        // A missing decision property, or a null string in it, counts as "denied". Only
-        // "approved", in any case, grants consent.
+        // A missing decision property, or a null string in it, counts as "denied".
         string decision = resp.TryGetProperty("decision", out var dec) ? dec.GetString() ?? "denied" : "denied";
-        return string.Equals(decision, "approved", StringComparison.OrdinalIgnoreCase);
+        return decision;
     }
 
     /// <summary>

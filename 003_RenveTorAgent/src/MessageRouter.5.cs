@@ -114,6 +114,82 @@ public sealed partial class MessageRouter : IDisposable
     // ============================================
 
     /// <summary>
+    /// Virtual Display Start — demande au host SYSTEM (pipe HostPrivClient) d'activer un écran
+    /// virtuel à la résolution demandée (liste blanche), relance la capture sur cet écran et
+    /// notifie l'opérateur (virtual_display:status).
+    /// </summary>
+    private async Task OnVirtualDisplayStartAsync(JsonElement root)
+    {
+        var resolution = GetJsonString(root, "resolution",
+            VideoRegistrySettings.GetString("VddDefaultResolution", "RWS_VDD_DEFAULT_RESOLUTION", "1280x720"));
+        if (!TryParseResolution(resolution, out var width, out var height))
+        {
+            _log.Warn($"[router] virtual_display:start : résolution refusée {resolution}");
+            _send(SerializeJsonObject(new JsonObject
+            {
+                ["type"] = "virtual_display:status",
+                ["active"] = false,
+                ["error"] = "invalid_resolution"
+            }));
+            return;
+        }
+        _log.Info($"[router] virtual_display:start → host VDD enable {width}x{height}");
+
+        var hostVdd = await HostPrivClient.RequestVddCommandAsync(
+            "enable", _sessionCode, $"{width}x{height}", width, height,
+            GetJsonInt(root, "displayCount", 1, 1, 4), timeoutMs: 45000).ConfigureAwait(false);
+        if (!hostVdd.PipeOk || !hostVdd.CommandOk)
+        {
+            _log.Warn($"[router] virtual_display:start : host VDD enable échoué error={hostVdd.Error}");
+            _send(SerializeJsonObject(new JsonObject
+            {
+                ["type"] = "virtual_display:status",
+                ["active"] = false,
+                ["error"] = hostVdd.Error ?? "vdd_enable_failed",
+                ["manager"] = hostVdd.Result
+            }));
+            return;
+        }
+
+        // L'écran virtuel est capturé à l'index annoncé par le host (le suivant de l'écran 0 sinon).
+        int monitorIndex = hostVdd.Result?["monitorIndex"] is JsonValue mi && mi.TryGetValue<int>(out var idx) ? idx : 1;
+        bool restarted = false;
+        if (_helper.IsReady)
+        {
+            try
+            {
+                await _helper.CallAsync("capture.stop", null).ConfigureAwait(false);
+                await Task.Delay(500).ConfigureAwait(false);
+                var res = await _helper.CallAsync("capture.start", new JsonObject
+                {
+                    ["fps"] = VideoRegistrySettings.GetBoundedInt("VddCaptureFps", "RWS_VDD_CAPTURE_FPS", 25, 1, 60),
+                    ["maxWidth"] = width,
+                    ["bitrate"] = VideoRegistrySettings.GetBoundedInt("VddCaptureBitrateKbps", "RWS_VDD_CAPTURE_BITRATE_KBPS", 4000, 250, 50000),
+                    ["codec"] = "h264",
+                    ["mode"] = VideoRegistrySettings.GetString("VddCaptureMode", "RWS_VDD_CAPTURE_MODE", "fmp4"),
+                    ["monitorIndex"] = monitorIndex,
+                    ["binaryVideo"] = true
+                }).ConfigureAwait(false);
+                restarted = res.TryGetProperty("started", out var rEl) && rEl.ValueKind == JsonValueKind.True;
+            }
+            catch (Exception e)
+            {
+                _log.Warn($"[router] virtual_display:start : capture sur l'écran virtuel échouée : {e.Message}");
+            }
+        }
+        _send(SerializeJsonObject(new JsonObject
+        {
+            ["type"] = "virtual_display:status",
+            ["active"] = true,
+            ["monitorIndex"] = monitorIndex,
+            ["width"] = width,
+            ["height"] = height,
+            ["restored"] = restarted,
+            ["manager"] = hostVdd.Result
+        }));
+    }
+
+    /// <summary>
     /// Virtual Display Stop — demande au host SYSTEM (pipe HostPrivClient) de désactiver
     /// l'écran virtuel, puis relance la capture sur l'écran 0 et notifie l'opérateur.
     /// </summary>

@@ -337,6 +337,26 @@ public sealed partial class MessageRouter : IDisposable
         _log.Info("[videohost] events branchés (OnEvent + OnVideoChunkBinary).");
     }
 
+    // videohost:set {enabled} — opt-in opérateur : la vidéo passe par le VideoHost (créé au premier usage).
+    private void OnVideoHostSet(JsonElement root)
+    {
+        _videoHostRequested = root.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.True;
+        _log.Info($"[videohost] opt-in opérateur = {_videoHostRequested}.");
+        OnVideoHostStatus();
+    }
+
+    private void OnVideoHostStatus()
+    {
+        _send(SerializeJsonObject(new JsonObject
+        {
+            ["type"] = "videohost:status",
+            ["requested"] = _videoHostRequested,
+            ["running"] = _videoHost is not null,
+            ["ready"] = _videoHost?.IsReady ?? false,
+            ["source"] = _videoHostRequested && _videoHost is not null ? "VideoHost" : "Helper",
+        }));
+    }
+
     private void OnVideoSourceEvent(HelperClient source, string eventName, JsonElement data)
     {
         if (!ShouldProcessVideoEvent(source, eventName)) return;
@@ -571,6 +591,7 @@ public sealed partial class MessageRouter : IDisposable
         _shadowManager?.Dispose();
         _shadowServerManager?.Dispose();
         _rdsLoopbackManager?.Dispose();
+        _videoHost?.Dispose();
     }
 
     public void CloseAllRdpTunnels(string reason) => _rdpTunnel.CloseAllTunnels(reason);

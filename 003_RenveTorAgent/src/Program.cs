@@ -30,6 +30,7 @@ public static class Program
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RenveTor", "plugins"), "PluginsDir");
         var helperExe = WindowsRuntimeSettings.GetString("Agent", "RWS_HELPER_EXE_PATH", "HelperExePath") ?? "";
         var pluginHostExe = WindowsRuntimeSettings.GetString("Agent", "RWS_PLUGINHOST_EXE_PATH", "PluginHostExePath") ?? "";
+        var videoHostExe = WindowsRuntimeSettings.GetString("Agent", "RWS_VIDEOHOST_EXE_PATH", "VideoHostExePath") ?? "";
 
         using var cts = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
@@ -44,6 +45,15 @@ public static class Program
         }
 
         using var helper = new HelperClient(helperExe);
+        // VideoHost : second Helper dédié à la vidéo, créé par le routeur sur opt-in (videohost:set).
+        HelperClient? CreateVideoHost()
+        {
+            if (!WindowsRuntimeSettings.GetBool("Agent", "RWS_VIDEOHOST_ENABLED", true, "VideoHostEnabled") || !File.Exists(videoHostExe)) return null;
+            var videoHost = new HelperClient(videoHostExe);
+            videoHost.Start();
+            return videoHost;
+        }
+
         using var pluginHost = new PluginHostManager(pluginHostExe, helperExe, pluginsDir, SendText, helper);
         var dispatcher = new ToolDispatcher(new BuiltinTools(), pluginHost);
         var audit = new AgentAuditSink(SendText);
@@ -51,6 +61,7 @@ public static class Program
             SendText, dispatcher, pluginHost, helper,
             sendBinary: (frame, keyframe) => client?.SendBinary(frame, keyframe),
             sendBinaryPooled: (buffer, length, keyframe) => client?.SendBinaryPooled(buffer, length, keyframe),
+            videoHostFactory: CreateVideoHost,
             sendBinaryReliable: frame => client?.SendBinaryReliable(frame),
             audit: audit,
             sendJsonLegacy: json => client?.SendJson(json));

@@ -14,7 +14,7 @@ internal sealed class RouterHarness : IDisposable
     public AgentAuditSink Audit { get; }
     public MessageRouter Router { get; }
 
-    public RouterHarness(string helperExe = "", string pluginHostExe = "", string? pluginsDir = null)
+    public RouterHarness(string helperExe = "", string pluginHostExe = "", string? pluginsDir = null, Func<HelperClient?>? videoHostFactory = null)
     {
         void Send(byte[] json) => Sent.Add(JsonDocument.Parse(json).RootElement.Clone());
         Helper = new HelperClient(helperExe);
@@ -23,6 +23,7 @@ internal sealed class RouterHarness : IDisposable
         Router = new MessageRouter(Send, new ToolDispatcher(new BuiltinTools(), PluginHost), PluginHost, Helper,
             sendBinary: (frame, _) => SentBinary.Add(frame),
             sendBinaryPooled: (buffer, length, _) => SentBinary.Add(buffer.AsSpan(0, length).ToArray()),
+            videoHostFactory: videoHostFactory,
             sendBinaryReliable: frame => SentBinary.Add(frame),
             audit: Audit,
             sendJsonLegacy: Send);
