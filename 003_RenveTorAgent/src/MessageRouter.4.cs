@@ -117,6 +117,19 @@ public sealed partial class MessageRouter : IDisposable
         }
     }
 
+    // ── Handler support:request ──
+    // Décision du tray : auto-accept si son dernier état reçu est controlMode=auto et non busy ;
+    // sinon la demande lui est soumise (refus sans tray ou sans réponse dans le délai de consentement).
+    private async Task OnSupportRequestAsync(JsonElement root)
+    {
+        var tray = TrayServer;
+        string operatorLabel = ResolveOperatorLabel(root.TryGetProperty("operator", out var opEl) ? opEl : null, fallback: "operator");
+        bool approved = tray is not null && ((tray.ControlMode == "auto" && !tray.Busy)
+            || await tray.RequestSupportDecisionAsync(operatorLabel, TimeSpan.FromSeconds(_hostPolicy.ConsentTimeoutSeconds)).ConfigureAwait(false));
+        _log.Info($"[router] support:request operator={operatorLabel} approved={approved}");
+        _send(SerializePayload(new SupportDecisionPayload("support:decision", approved)));
+    }
+
     // ── Handler access:request (Phase 8 multi-niveaux) ──
     // Dispatch selon level :
     //   - view / control     → HandleViewOrControlAccessAsync

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using RenveTor.Agent.Tray;
 using RenveTor.Shared;
 
 namespace RenveTor.Agent;
@@ -30,6 +31,8 @@ public static class Program
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RenveTor", "plugins"), "PluginsDir");
         var helperExe = WindowsRuntimeSettings.GetString("Agent", "RWS_HELPER_EXE_PATH", "HelperExePath") ?? "";
         var pluginHostExe = WindowsRuntimeSettings.GetString("Agent", "RWS_PLUGINHOST_EXE_PATH", "PluginHostExePath") ?? "";
+        var psHostExe = WindowsRuntimeSettings.GetString("Agent", "RWS_PSHOST_EXE_PATH", "PsHostExePath") ?? "";
+        var bridgeExe = WindowsRuntimeSettings.GetString("Agent", "RWS_WEBRTC_BRIDGE_EXE_PATH", "WebRtcBridgeExePath");
 
         using var cts = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
@@ -45,16 +48,22 @@ public static class Program
 
         using var helper = new HelperClient(helperExe);
         using var pluginHost = new PluginHostManager(pluginHostExe, helperExe, pluginsDir, SendText, helper);
-        var dispatcher = new ToolDispatcher(new BuiltinTools(), pluginHost);
+        using var psHost = new PsHostClient(psHostExe);
+        using var bridge = bridgeExe is null ? null : new WebRtcBridgeClient(bridgeExe);
+        var dispatcher = new ToolDispatcher(new BuiltinTools(), pluginHost, psHost);
         var audit = new AgentAuditSink(SendText);
         using var router = new MessageRouter(
             SendText, dispatcher, pluginHost, helper,
             sendBinary: (frame, keyframe) => client?.SendBinary(frame, keyframe),
             sendBinaryPooled: (buffer, length, keyframe) => client?.SendBinaryPooled(buffer, length, keyframe),
             sendBinaryReliable: frame => client?.SendBinaryReliable(frame),
+            webRtcBridge: bridge,
+            psHost: psHost,
             audit: audit,
             sendJsonLegacy: json => client?.SendJson(json));
         router.SetSessionCode(sessionCode);
+        using var tray = new TrayIpcServer(router);
+        router.TrayServer = tray;
 
         async Task OnMessage(JsonDocument doc)
         {
@@ -89,6 +98,11 @@ public static class Program
 
         helper.Start();
         pluginHost.Start();
+        _ = psHost.StartAsync();
+        bridge?.Start();
+        using var turn = bridge is null ? null : new TurnConfigurator(bridge, relayUrl, sessionCode, token, cts.Token);
+        _ = turn?.StartAsync();
+        tray.Start();
         log.Info($"[agent] démarrage session={sessionCode} relais={relayUrl}");
         await client.RunAsync(cts.Token).ConfigureAwait(false);
         await client.DisposeAsync().ConfigureAwait(false);

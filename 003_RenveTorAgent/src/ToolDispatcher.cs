@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using RenveTor.Plugin.Abstractions;
 
 namespace RenveTor.Agent;
@@ -8,14 +9,17 @@ public sealed class ToolDispatcher
 {
     private readonly BuiltinTools _builtins;
     private readonly IPluginHostManager _pluginHost;
+    private readonly PsHostClient? _psHost;
     private readonly Logger _log = Logger.Instance;
 
     public ToolDispatcher(
         BuiltinTools builtins,
-        IPluginHostManager pluginHost)
+        IPluginHostManager pluginHost,
+        PsHostClient? psHost = null)
     {
         _builtins = builtins;
         _pluginHost = pluginHost;
+        _psHost = psHost;
     }
 
     public async Task<ToolResult> ExecuteAsync(string toolName, JsonElement @params, string requestId)
@@ -27,6 +31,15 @@ public sealed class ToolDispatcher
             _log.Info($"[dispatcher] Plugin : {toolName} (req={requestId})");
             var res = await _pluginHost.InvokeAsync(toolName, @params, requestId).ConfigureAwait(false);
             if (res != null) return res;
+        }
+
+        // Sessions PowerShell (powershell_session_*) : servies par le PowerShellHost quand il est prêt.
+        if (_psHost?.IsReady == true && toolName.StartsWith("powershell_session_", StringComparison.OrdinalIgnoreCase))
+        {
+            _log.Info($"[dispatcher] PowerShellHost : {toolName} (req={requestId})");
+            // Une réponse error lève ; l'appelant en fait un résultat ok:false.
+            var res = await _psHost.CallAsync(toolName, @params.ValueKind == JsonValueKind.Object ? JsonObject.Create(@params) : null).ConfigureAwait(false);
+            return new ToolResult(true, res, null);
         }
 
         if (BuiltinTools.ToolNames.Contains(toolName))
