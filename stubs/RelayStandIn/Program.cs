@@ -69,6 +69,27 @@ app.Map("/ws", async context =>
     Console.WriteLine("== agent disconnected");
 });
 
+// TURN REST credentials for this host: username "<expiry>:<sessionCode>", credential
+// base64(HMAC-SHA1(token, username)), valid for ttl seconds.
+app.MapGet("/turn/credential", (HttpContext context) =>
+{
+    if (context.Request.Headers.Authorization.ToString() != "Bearer " + token) return Results.StatusCode(401);
+    const int ttl = 600;
+    var username = $"{DateTimeOffset.UtcNow.ToUnixTimeSeconds() + ttl}:{context.Request.Query["sessionCode"]}";
+    var credential = Convert.ToBase64String(HMACSHA1.HashData(Encoding.UTF8.GetBytes(token), Encoding.UTF8.GetBytes(username)));
+    var host = context.Request.Host.Host;
+    Console.WriteLine($"== /turn/credential for {username}");
+    return Results.Json(new
+    {
+        iceServers = new object[]
+        {
+            new { urls = $"stun:{host}:3478" },
+            new { urls = new[] { $"turn:{host}:3478?transport=udp", $"turn:{host}:3478?transport=tcp" }, username, credential },
+        },
+        ttl,
+    });
+});
+
 async Task OnText(string text)
 {
     Console.WriteLine("<< " + text);
