@@ -14,16 +14,19 @@ internal sealed class RouterHarness : IDisposable
     public AgentAuditSink Audit { get; }
     public MessageRouter Router { get; }
 
-    public RouterHarness(string helperExe = "", string pluginHostExe = "", string? pluginsDir = null)
+    public RouterHarness(string helperExe = "", string pluginHostExe = "", string? pluginsDir = null,
+        PsHostClient? psHost = null, WebRtcBridgeClient? webRtcBridge = null)
     {
         void Send(byte[] json) => Sent.Add(JsonDocument.Parse(json).RootElement.Clone());
         Helper = new HelperClient(helperExe);
         PluginHost = new PluginHostManager(pluginHostExe, helperExe, pluginsDir ?? Path.Combine(Path.GetTempPath(), "no-plugins-" + Guid.NewGuid()), Send, Helper);
         Audit = new AgentAuditSink(Send);
-        Router = new MessageRouter(Send, new ToolDispatcher(new BuiltinTools(), PluginHost), PluginHost, Helper,
+        Router = new MessageRouter(Send, new ToolDispatcher(new BuiltinTools(), PluginHost, psHost), PluginHost, Helper,
             sendBinary: (frame, _) => SentBinary.Add(frame),
             sendBinaryPooled: (buffer, length, _) => SentBinary.Add(buffer.AsSpan(0, length).ToArray()),
             sendBinaryReliable: frame => SentBinary.Add(frame),
+            webRtcBridge: webRtcBridge,
+            psHost: psHost,
             audit: Audit,
             sendJsonLegacy: Send);
     }
