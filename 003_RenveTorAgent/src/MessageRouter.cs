@@ -839,9 +839,13 @@ public sealed partial class MessageRouter : IDisposable
                  ?? (body.TryGetProperty("toolName", out var toolNameEl) ? toolNameEl.GetString() : null) ?? "";
         Task.Run(async () =>
         {
+            // Au plus FanOutMaxConcurrent outils à la fois ; le slot date le début de l'exécution.
+            await _fanOutGate.WaitAsync().ConfigureAwait(false);
+            var slot = AcquireFanOutSlot();
             // Exceptions are logged here because nothing observes the Task.Run result.
-            try { await HandleToolRequestAsync(root, body).ConfigureAwait(false); }
+            try { await OnToolRequestAsync(root).ConfigureAwait(false); }
             catch (Exception ex) { _log.Error($"[router] tool:request fan-out '{tool}' (id={requestId}) threw: {ex}"); }
+            finally { ReleaseFanOutSlot(slot); _fanOutGate.Release(); }
         });
     }
 

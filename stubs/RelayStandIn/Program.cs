@@ -3,6 +3,7 @@
 // session code, optionally runs the MUX handshake, prints what the agent sends, and sends each
 // JSON line typed on standard input. Lines starting with ':' are commands:
 //   :fb <fileId> <path>   send the file as FB frames, from the last file:resume offset of that id
+//   :seal <password>      print the password sealed for the last agent:credential_key received
 // Files the agent sends (FB frames after its file:offer) are resumed, acked and written to --out.
 using System.Buffers.Binary;
 using System.Net.WebSockets;
@@ -24,6 +25,7 @@ var sendLock = new SemaphoreSlim(1, 1);
 var resumeOffsets = new System.Collections.Concurrent.ConcurrentDictionary<string, long>();
 var downloads = new Dictionary<string, string?>();
 var lastFrames = new HashSet<string>();
+(string Kid, byte[] Spki)? credentialKey = null;
 
 async Task Send(byte[] data, WebSocketMessageType type)
 {
@@ -96,6 +98,9 @@ async Task OnText(string text)
             break;
         case "file:resume":
             resumeOffsets[root.GetProperty("fileId").GetString()!] = root.GetProperty("ackedOffset").GetInt64();
+            break;
+        case "agent:credential_key":
+            credentialKey = (root.GetProperty("kid").GetString()!, Convert.FromBase64String(root.GetProperty("spki").GetString()!));
             break;
         case "file:done":
             // The agent's text goes ahead of its binary frames: check once the last frame is in too.
@@ -175,6 +180,26 @@ async Task SendFileFrames(string fileId, string path)
     Console.WriteLine($">> [bin] {fileId}: {bytes.Length} bytes sent as FB frames, sha256={Convert.ToHexStringLower(SHA256.HashData(bytes))}");
 }
 
+// The envelope CredentialKeyring.DecryptPassword reads: an AES-256-GCM key wrapped with RSA-OAEP-SHA256,
+// ciphertext followed by its 16-byte tag.
+string Seal(string password)
+{
+    if (credentialKey is not { } key) return "!! no agent:credential_key received yet";
+    using var rsa = RSA.Create();
+    rsa.ImportSubjectPublicKeyInfo(key.Spki, out _);
+    var aesKey = RandomNumberGenerator.GetBytes(32);
+    var iv = RandomNumberGenerator.GetBytes(12);
+    var plain = Encoding.UTF8.GetBytes(password);
+    var sealedBytes = new byte[plain.Length + 16];
+    using (var gcm = new AesGcm(aesKey, 16)) gcm.Encrypt(iv, plain, sealedBytes.AsSpan(0, plain.Length), sealedBytes.AsSpan(plain.Length));
+    return JsonSerializer.Serialize(new
+    {
+        alg = "RSA-OAEP-256+A256GCM", kid = key.Kid,
+        encryptedKey = Convert.ToBase64String(rsa.Encrypt(aesKey, RSAEncryptionPadding.OaepSHA256)),
+        iv = Convert.ToBase64String(iv), ciphertext = Convert.ToBase64String(sealedBytes),
+    });
+}
+
 _ = Task.Run(async () =>
 {
     string? line;
@@ -186,6 +211,7 @@ _ = Task.Run(async () =>
         {
             var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             if (parts[0] == ":fb" && parts.Length == 3) await SendFileFrames(parts[1], parts[2]);
+            else if (parts[0] == ":seal" && parts.Length > 1) Console.WriteLine(Seal(line[6..]));
             else if (line.StartsWith(':')) Console.WriteLine("!! unknown command: " + line);
             else
             {
