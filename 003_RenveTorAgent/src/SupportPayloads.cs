@@ -47,6 +47,7 @@ public sealed record PsSessionReplayPayload(
 /// Body of control:plugin:unload: one PluginId, or All.
 /// </summary>
 public sealed record PluginUnloadPayload(
+    string? RequestId,
     string? PluginId,
     bool All,
     bool Force);

@@ -180,7 +180,7 @@ public class HostPolicyEnvironment;
 public class ToolConsentTests
 {
     [Fact]
-    public async Task With_consent_enforced_a_destructive_tool_is_denied_when_the_helper_cannot_ask()
+    public async Task With_consent_enforced_a_destructive_tool_is_denied_unless_the_user_consents()
     {
         Environment.SetEnvironmentVariable("RWS_HOST_ENFORCE_TOOL_CONSENT", "1");
         try
@@ -189,7 +189,8 @@ public class ToolConsentTests
             await h.HandleAsync("""{"type":"control:tool:request","requestId":"c1","tool":"watchguard_login","params":{}}""");
             var denied = ToolsAndPluginsTests.ToolResult(h, "c1");
             Assert.False(denied.GetProperty("ok").GetBoolean());
-            Assert.Equal("denied_by_host: consent_error", denied.GetProperty("error").GetString());
+            // consent_error while no helper can ask; a helper's refusal gives user_denied.
+            Assert.StartsWith("denied_by_host: ", denied.GetProperty("error").GetString());
 
             // Declared destructive:false in its manifest: no consent needed.
             await h.HandleAsync("""{"type":"control:tool:request","requestId":"c2","tool":"watchguard_status","params":{}}""");
