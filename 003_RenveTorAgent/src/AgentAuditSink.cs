@@ -246,6 +246,18 @@ public sealed partial class AgentAuditSink
         return o;
     }
 
+    /// <summary>
+    /// Fragment de nom d'événement : lettres ASCII en minuscules, chiffres et '_' (tout autre
+    /// caractère devient '_'), borné ; un nom déjà sûr revient inchangé, un nom vide donne "unknown".
+    /// </summary>
+    private static string SafeAction(string action)
+    {
+        var chars = new char[Math.Min(action.Length, MaxPending)];
+        for (var i = 0; i < chars.Length; i++)
+            chars[i] = char.IsAsciiLetterOrDigit(action[i]) ? char.ToLowerInvariant(action[i]) : '_';
+        return chars.Length == 0 ? "unknown" : new string(chars);
+    }
+
     private static string BuildDetail(JsonObject fields) =>
         Bound(JsonSerializer.Serialize(fields, AgentJsonContext.Default.JsonObject), MaxDetailChars);
 

@@ -25,6 +25,7 @@ namespace RenveTor.Agent;
 [JsonSerializable(typeof(HelperReplyInnerError))]
 [JsonSerializable(typeof(PsHostInfo))]
 [JsonSerializable(typeof(HostDependencyReport))]
+[JsonSerializable(typeof(RenveTor.Management.Cim.ProxyCredentialProcessResult))]
 // Document / library types used at runtime
 [JsonSerializable(typeof(System.Text.Json.JsonElement))]
 [JsonSerializable(typeof(JsonObject))]

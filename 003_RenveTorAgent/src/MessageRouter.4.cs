@@ -84,6 +84,108 @@ public sealed partial class MessageRouter : IDisposable
         }
     }
 
+    // ── rds:shadow_start / unattended:request_access : démarre un shadow, répond par rds:shadow_mode ──
+    private void OnRdsShadowStart(JsonElement root) => StartShadow(root, "rds_shadow_start");
+
+    private void OnUnattendedRequestAccess(JsonElement root) => StartShadow(root, "unattended_request_access");
+
+    private void StartShadow(JsonElement root, string action)
+    {
+        var requestId = GetJsonString(root, "requestId", "");
+        _shadowServerRequestId = requestId.Length > 0 ? requestId : null;
+        ShadowCredentials creds;
+        int? sessionId;
+        try
+        {
+            creds = new ShadowCredentials
+            {
+                Username = GetJsonString(root, "username", ""),
+                Domain = GetJsonString(root, "domain", ""),
+                Password = root.TryGetProperty("password", out var pwEl) && pwEl.ValueKind == JsonValueKind.String ? pwEl.GetString() : "",
+            };
+            sessionId = root.TryGetProperty("sessionId", out var sidEl) && sidEl.ValueKind == JsonValueKind.Number ? sidEl.GetInt32() : null;
+        }
+        catch (Exception ex)
+        {
+            ReportShadowStart(action, ShadowResult.Failed(ex.Message), "none", 0);
+            return;
+        }
+        int width = GetJsonInt(root, "width", 1920, 640, 7680);
+        int height = GetJsonInt(root, "height", 1080, 480, 4320);
+
+        _rdsLoopbackManager ??= new RdsLoopbackManager(_log);
+        _shadowManager ??= new ShadowSessionManager(_helper, _rdsLoopbackManager, _log);
+        var server = _shadowServerManager ??= new ShadowServerManager(_rdsLoopbackManager, _shadowManager);
+        // Le loopback RDS attend jusqu'à 30 s la connexion : hors de la boucle des messages.
+        _ = Task.Run(() =>
+        {
+            try
+            {
+                var (result, mode, port) = server.Start(creds, sessionId, width, height);
+                ReportShadowStart(action, result, mode, port);
+            }
+            catch (Exception ex)
+            {
+                ReportShadowStart(action, ShadowResult.Failed(ex.Message), "none", 0);
+            }
+        });
+    }
+
+    private void ReportShadowStart(string action, ShadowResult result, string mode, int port)
+    {
+        _log.Info($"[router] {action} ok={result.Success} mode={mode} shadowId={result.ShadowId} sessionId={result.SessionId} error={result.Error}");
+        _audit?.RdsEvent(action, new JsonObject {
+            ["shadowId"] = result.ShadowId, ["ok"] = result.Success, ["mode"] = mode,
+            ["sessionId"] = result.SessionId, ["error"] = result.Error });
+        EmitShadowMode(mode, port);
+    }
+
+    // ── rdp:list_sessions / rdp:close_session : sessions Windows de l'hôte (WTS) ──
+    private void OnRdpListSessions(JsonElement root)
+    {
+        var sessions = new JsonArray();
+        foreach (var s in (_rdsLoopbackManager ??= new RdsLoopbackManager(_log)).ListSessions())
+        {
+            sessions.Add(new JsonObject
+            {
+                ["sessionId"] = s.SessionId, ["userName"] = s.UserName, ["domainName"] = s.DomainName,
+                ["state"] = s.State, ["sessionName"] = s.SessionName, ["isConsole"] = s.IsConsole,
+            });
+        }
+        _send(SerializeJsonObject(new JsonObject
+        {
+            ["type"] = "rdp:list_sessions:result",
+            ["requestId"] = GetJsonString(root, "requestId", ""),
+            ["sessions"] = sessions,
+        }));
+    }
+
+    private void OnRdpCloseSession(JsonElement root)
+    {
+        int sessionId = GetJsonInt(root, "sessionId", -1, -1, int.MaxValue);
+        bool ok = false;
+        string? error = null;
+        if (sessionId < 0) { error = "sessionId manquant"; }
+        else
+        {
+            try
+            {
+                ok = (_rdsLoopbackManager ??= new RdsLoopbackManager(_log)).LogoffSession(sessionId);
+                if (!ok) error = "logoff_failed";
+            }
+            catch (Exception ex) { error = ex.Message; }
+        }
+        _log.Info($"[router] rdp:close_session sessionId={sessionId} ok={ok} error={error}");
+        _send(SerializeJsonObject(new JsonObject
+        {
+            ["type"] = "rdp:close_session:result",
+            ["requestId"] = GetJsonString(root, "requestId", ""),
+            ["sessionId"] = sessionId,
+            ["ok"] = ok,
+            ["error"] = error,
+        }));
+    }
+
     // Phase 10 : rds:select_session — sélection de la session cible côté agent
     // avant le spawn du helper shadow. Respawn du Helper dans cette session ;
     // la prochaine rds:start utilisera cette session.

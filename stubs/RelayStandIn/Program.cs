@@ -3,6 +3,7 @@
 // session code, optionally runs the MUX handshake, prints what the agent sends, and sends each
 // JSON line typed on standard input. Lines starting with ':' are commands:
 //   :fb <fileId> <path>   send the file as FB frames, from the last file:resume offset of that id
+//   :rd <tunnelId> <text> send the text (C escapes such as \r\n allowed) as one RD frame of that RDP tunnel
 // Files the agent sends (FB frames after its file:offer) are resumed, acked and written to --out.
 using System.Buffers.Binary;
 using System.Net.WebSockets;
@@ -139,6 +140,11 @@ async Task OnBinary(byte[] data)
         if ((data[3] & 1) != 0) { lastFrames.Add(fileId); CheckDownload(fileId); }
         return;
     }
+    if (data.Length >= 18 && data[0] == 'R' && data[1] == 'D')
+    {
+        Console.WriteLine($"<< [bin] RD tunnel={new Guid(data.AsSpan(2, 16))} len={data.Length - 18} text={JsonSerializer.Serialize(Encoding.UTF8.GetString(data, 18, data.Length - 18))}");
+        return;
+    }
     Console.WriteLine($"<< [bin] {data.Length} bytes, magic={Convert.ToHexString(data.AsSpan(0, Math.Min(2, data.Length)))}");
 }
 
@@ -186,6 +192,12 @@ _ = Task.Run(async () =>
         {
             var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             if (parts[0] == ":fb" && parts.Length == 3) await SendFileFrames(parts[1], parts[2]);
+            else if (parts[0] == ":rd" && parts.Length == 3)
+            {
+                var text = Encoding.UTF8.GetBytes(System.Text.RegularExpressions.Regex.Unescape(parts[2]));
+                await Send([(byte)'R', (byte)'D', .. Guid.Parse(parts[1]).ToByteArray(), .. text], WebSocketMessageType.Binary);
+                Console.WriteLine($">> [bin] RD tunnel={parts[1]} len={text.Length}");
+            }
             else if (line.StartsWith(':')) Console.WriteLine("!! unknown command: " + line);
             else
             {

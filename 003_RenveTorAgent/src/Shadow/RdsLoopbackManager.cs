@@ -19,7 +19,7 @@ internal sealed class RdsLoopbackManager : IDisposable
     private const string RdsClientExeName = "renvetor-rds-client.exe";
 
     /// <summary>Port TCP sur 127.0.0.1 où le serveur RDS écoute (Classic 3389).</summary>
-    private const int ClassicRdpPort = 3389;
+    internal const int ClassicRdpPort = 3389;
 
     /// <summary>Timeout sur la première connexion loopback (RDP handshake + TLS + activation).</summary>
     private const int ConnectTimeoutMs = 30_000;
@@ -432,6 +432,52 @@ internal sealed class RdsLoopbackManager : IDisposable
         try { return Marshal.PtrToStringUni(pBuf); }
         finally { WTSFreeMemory(pBuf); }
     }
+
+    [DllImport("wtsapi32.dll", SetLastError = true)]
+    private static extern bool WTSLogoffSession(IntPtr hServer, int sessionId, bool bWait);
+
+    private const int WTSWinStationName = 6;
+    private const int WTSConnectState = 8;
+
+    /// <summary>Noms des valeurs de WTS_CONNECTSTATE_CLASS, dans leur ordre.</summary>
+    private static readonly string[] ConnectStates =
+        ["active", "connected", "connectquery", "shadow", "disconnected", "idle", "listen", "reset", "down", "init"];
+
+    /// <summary>Sessions Windows courantes (WTS) : utilisateur, état et nom de station.</summary>
+    public List<InteractiveSession> ListSessions()
+    {
+        var sessions = new List<InteractiveSession>();
+        foreach (var sid in EnumerateSessionIds())
+        {
+            var identity = QuerySessionIdentity(sid);
+            var name = QueryString(sid, WTSWinStationName) ?? "";
+            sessions.Add(new InteractiveSession
+            {
+                SessionId = (int)sid,
+                UserName = identity.User,
+                DomainName = identity.Domain,
+                State = QueryConnectState(sid),
+                SessionName = name,
+                IsConsole = name.Equals("Console", StringComparison.OrdinalIgnoreCase),
+            });
+        }
+        return sessions;
+    }
+
+    private static string QueryConnectState(uint sessionId)
+    {
+        if (!WTSQuerySessionInformation(WTS_CURRENT_SERVER, sessionId, WTSConnectState, out var pBuf, out _))
+            return "";
+        try
+        {
+            var state = Marshal.ReadInt32(pBuf);
+            return state >= 0 && state < ConnectStates.Length ? ConnectStates[state] : state.ToString();
+        }
+        finally { WTSFreeMemory(pBuf); }
+    }
+
+    /// <summary>Ferme (logoff) une session Windows, sans attendre la fin de la fermeture.</summary>
+    public bool LogoffSession(int sessionId) => WTSLogoffSession(WTS_CURRENT_SERVER, sessionId, false);
 
     /// <summary>
     /// Résolution du sessionId RDS shadow : cherche, jusqu'au timeout, une session NOUVELLE
