@@ -6,7 +6,12 @@ using RenveTor.Agent;
 
 namespace RenveTor.Tests;
 
-/// <summary>Jobs that go through the privileged-service and RDS-client stand-ins, or RWS_DATA_DIR.</summary>
+/// <summary>
+/// Jobs that go through the privileged-service and RDS-client stand-ins, or RWS_DATA_DIR: they set
+/// process-wide state (the pipe, port 3389, the setting), so they run alone.
+/// </summary>
+[CollectionDefinition(nameof(HostPrivAndShadowTests), DisableParallelization = true)]
+[Collection(nameof(HostPrivAndShadowTests))]
 public class HostPrivAndShadowTests
 {
     internal static string StandInDir(string name) =>
@@ -22,10 +27,7 @@ public class HostPrivAndShadowTests
         }
     }
 
-    /// <summary>
-    /// RWS_DATA_DIR pointed at a fresh folder holding the RDS client stand-in as the plug-in sidecar
-    /// (tests of this class run one at a time, so the process-wide setting is theirs meanwhile).
-    /// </summary>
+    /// <summary>RWS_DATA_DIR pointed at a fresh folder holding the RDS client stand-in as the plug-in sidecar.</summary>
     private static string WithDataDir()
     {
         var data = Path.Combine(Path.GetTempPath(), "rws-data-" + Guid.NewGuid().ToString("N"));
