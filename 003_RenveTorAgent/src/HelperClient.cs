@@ -38,6 +38,8 @@ public sealed class HelperClient : IDisposable
     public event Action? OnReady;
     public event Action<string, JsonElement>? OnEvent;
     public event Action<ReadOnlyMemory<byte>, long, bool>? OnVideoChunkBinary;
+    /// <summary>Le Helper s'est terminé sans qu'on l'arrête (avant sa relance éventuelle).</summary>
+    public event Action? OnExited;
 
     public void Start()
     {
@@ -168,6 +170,7 @@ public sealed class HelperClient : IDisposable
             Stop();
             session = _sessionId;
         }
+        OnExited?.Invoke();
         var decision = _restartBudget.Consume(DateTime.UtcNow);
         if (!decision.Allowed)
         {

@@ -57,11 +57,13 @@ public static class Program
             return videoHost;
         }
 
-        using var pluginHost = new PluginHostManager(pluginHostExe, helperExe, pluginsDir, SendText, helper);
+        var audit = new AgentAuditSink(SendText);
+        // Les messages du plugin-host pour le relais passent aussi par l'audit (cycle de vie des jobs).
+        using var pluginHost = new PluginHostManager(pluginHostExe, helperExe, pluginsDir,
+            json => { audit.ObserveOutgoingRelayMessage(json); SendText(json); }, helper);
         using var psHost = new PsHostClient(psHostExe);
         using var bridge = bridgeExe is null ? null : new WebRtcBridgeClient(bridgeExe);
         var dispatcher = new ToolDispatcher(new BuiltinTools(), pluginHost, psHost);
-        var audit = new AgentAuditSink(SendText);
         using var router = new MessageRouter(
             SendText, dispatcher, pluginHost, helper,
             sendBinary: (frame, keyframe) => client?.SendBinary(frame, keyframe),
@@ -106,6 +108,7 @@ public static class Program
                 await OnMessage(doc).ConfigureAwait(false);
             });
         client.OnWsDetached = audit.MarkSessionDetached;
+        helper.OnExited += () => router.NotifyVideoSourceCrashed("helper");
 
         helper.Start();
         pluginHost.Start();
