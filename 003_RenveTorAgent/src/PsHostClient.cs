@@ -58,8 +58,7 @@ public sealed class PsHostClient : IDisposable
     {
         var channel = _channel ?? throw new InvalidOperationException("pshost_not_ready");
         var id = Interlocked.Increment(ref _nextId).ToString(CultureInfo.InvariantCulture);
-        var request = new JsonObject { ["id"] = id, ["method"] = method, ["params"] = @params };
-        return channel.CallAsync(id, JsonSerializer.SerializeToUtf8Bytes(request, AgentJsonContext.Default.JsonObject), CallTimeout);
+        return channel.CallAsync(id, JsonSerializer.SerializeToUtf8Bytes(new RpcRequest(id, method, @params), AgentJsonContext.Default.RpcRequest), CallTimeout);
     }
 
     public void Dispose()

@@ -67,15 +67,19 @@ public class PsHostAndWebRtcTests
         h.Router.SetSessionCode("ABC123");
 
         await h.HandleAsync("""{"type":"webrtc:request","operatorId":"op1"}""");
-        Assert.Contains("a=msid:ABC123 op1", h.Expect("webrtc:offer").GetProperty("sdp").GetString());
-        // The TURN servers read from the relay come back as the bridge's relay candidates.
-        string candidate;
-        do
+        // The bridge's state and candidates may come before or after the offer. The TURN servers read
+        // from the relay come back as the bridge's relay candidates.
+        string? sdp = null, candidate = null;
+        while (sdp is null || candidate is null)
         {
-            var ice = h.Expect("webrtc:ice");
-            Assert.True(ice.GetProperty("fromBridge").GetBoolean());
-            candidate = ice.GetProperty("candidate").GetProperty("candidate").GetString()!;
-        } while (!candidate.Contains("typ relay"));
+            Assert.True(h.Sent.TryTake(out var msg, 10000), "no offer or relay candidate");
+            if (msg.GetProperty("type").GetString() == "webrtc:offer") sdp = msg.GetProperty("sdp").GetString();
+            if (msg.GetProperty("type").GetString() != "webrtc:ice") continue;
+            Assert.True(msg.GetProperty("fromBridge").GetBoolean());
+            var c = msg.GetProperty("candidate").GetProperty("candidate").GetString()!;
+            if (c.Contains("typ relay")) candidate = c;
+        }
+        Assert.Contains("a=msid:ABC123 op1", sdp);
         Assert.Contains("127.0.0.1 3478", candidate);
 
         await h.HandleAsync("""{"type":"webrtc:answer","operatorId":"op1","sdp":"v=0\r\ns=-\r\n"}""");
