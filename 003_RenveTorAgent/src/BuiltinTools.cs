@@ -160,7 +160,7 @@ public sealed class BuiltinTools
     /// <summary>Services Windows via WMI (Win32_Service) ; ailleurs l'appel échoue et l'outil rend ok:false.</summary>
     private static JsonObject Services()
     {
-        using var cim = CimClient.Local(@"root\cimv2");
+        using var cim = CimClient.Local(CimNamespaces.CimV2);
         using var rows = cim.Query("SELECT Name, DisplayName, State, StartMode FROM Win32_Service");
         var services = new JsonArray();
         foreach (var row in rows)

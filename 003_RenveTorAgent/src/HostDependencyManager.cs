@@ -86,7 +86,7 @@ internal sealed class HostDependencyManager
     {
         try
         {
-            using var cim = CimClient.Local(@"root\cimv2");
+            using var cim = CimClient.Local(CimNamespaces.CimV2);
             using var rows = cim.Query("SELECT Name, AdapterCompatibility, DriverVersion FROM Win32_VideoController");
             return rows.Select(r => new HostDisplayAdapter(r.GetString("Name"), r.GetString("AdapterCompatibility"), r.GetString("DriverVersion"))).ToArray();
         }
