@@ -51,6 +51,20 @@ public sealed partial class AgentAuditSink
         Emit("agent_child_exited", fields);
     }
 
+    /// <summary>Rapporte le lancement de <paramref name="process"/>, puis sa fin et son code de sortie.</summary>
+    public void ChildProcess(string kind, System.Diagnostics.Process process)
+    {
+        var pid = process.Id;
+        ChildStarted(kind, pid);
+        process.Exited += (_, _) =>
+        {
+            int? exitCode = null;
+            try { exitCode = process.ExitCode; } catch (InvalidOperationException) { /* processus déjà libéré */ }
+            ChildExited(kind, pid, exitCode);
+        };
+        process.EnableRaisingEvents = true;
+    }
+
     public void ChildRestart(string kind, RestartDecision decision, string? detail = null)
     {
         var fields = ChildFields(kind, null, detail);

@@ -18,8 +18,10 @@ public sealed class HelperClient : IDisposable
     private readonly Logger _log = Logger.Instance;
     private readonly string _exePath;
     private readonly object _lock = new();
+    private readonly AgentAuditSink? _audit;
+    private readonly string _kind;
     // Un Helper qui meurt seul est relancé, dans la même session, au plus 5 fois par 5 minutes.
-    private readonly ChildRestartBudget _restartBudget = new("helper", 5, TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(2));
+    private readonly ChildRestartBudget _restartBudget;
     private Process? _process;
     private JsonLineChannel? _channel;
     private TaskCompletionSource _ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -28,7 +30,14 @@ public sealed class HelperClient : IDisposable
     private long _nextId;
     private bool _disposed;
 
-    public HelperClient(string helperExePath) => _exePath = helperExePath ?? "";
+    /// <summary><paramref name="kind"/> nomme le processus dans l'audit (<c>helper</c>, <c>videohost</c>).</summary>
+    public HelperClient(string helperExePath, AgentAuditSink? audit = null, string kind = "helper")
+    {
+        _exePath = helperExePath ?? "";
+        _audit = audit;
+        _kind = kind;
+        _restartBudget = new(kind, 5, TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(2));
+    }
 
     public bool IsReady => _ready.Task.IsCompleted && _channel?.IsOpen == true;
     /// <summary>Le Helper n'a pas pu être lancé dans la session demandée et tourne sans session cible.</summary>
@@ -130,6 +139,7 @@ public sealed class HelperClient : IDisposable
             channel.OnClosed += () => OnChannelClosed(channel);
             _process = process;
             _channel = channel;
+            _audit?.ChildProcess(_kind, process);
             channel.Start();
             _log.Info($"[helper] lancé pid={process.Id} session={(sessionId?.ToString() ?? "-")}");
             return true;
@@ -174,9 +184,11 @@ public sealed class HelperClient : IDisposable
         var decision = _restartBudget.Consume(DateTime.UtcNow);
         if (!decision.Allowed)
         {
+            _audit?.ChildAbandoned(_kind, decision);
             _log.Warn($"[helper] terminé ; relance abandonnée ({decision.Attempt}/{decision.MaxAttempts}, {decision.Reason}).");
             return;
         }
+        _audit?.ChildRestart(_kind, decision);
         _log.Warn($"[helper] terminé ; relance {decision.Attempt}/{decision.MaxAttempts} dans {decision.Delay.TotalSeconds:0}s.");
         _ = Task.Delay(decision.Delay).ContinueWith(_ =>
         {

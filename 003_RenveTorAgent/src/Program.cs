@@ -25,6 +25,9 @@ public static class Program
             Console.Error.WriteLine("usage: RenveTor.Agent <session-code>   (RWS_AGENT_RELAY_URL ou RWS_RELAY_URL requis)");
             return 2;
         }
+        // Liste ordonnée des relais (séparés comme dans le fichier des relais) ; le premier est le primaire.
+        var relayUrls = relayUrl.Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var relaysFile = WindowsRuntimeSettings.GetString("Agent", "RWS_RELAYS_FILE", "RelaysFile");
         var sessionCode = args[0];
         var token = WindowsRuntimeSettings.GetString("Host", "RWS_INSTALL_TOKEN", "", "InstallToken");
         var pluginsDir = WindowsRuntimeSettings.GetString("Agent", "RWS_PLUGINS_DIR",
@@ -47,22 +50,28 @@ public static class Program
             else client.SendJson(json);
         }
 
-        using var helper = new HelperClient(helperExe);
+        var audit = new AgentAuditSink(SendText);
+        MessageRouter? routerRef = null;
+        using var helper = new HelperClient(helperExe, audit);
         // VideoHost : second Helper dédié à la vidéo, créé par le routeur sur opt-in (videohost:set).
         HelperClient? CreateVideoHost()
         {
             if (!WindowsRuntimeSettings.GetBool("Agent", "RWS_VIDEOHOST_ENABLED", true, "VideoHostEnabled") || !File.Exists(videoHostExe)) return null;
-            var videoHost = new HelperClient(videoHostExe);
+            var videoHost = new HelperClient(videoHostExe, audit, "videohost");
+            videoHost.OnExited += () => routerRef?.NotifyVideoSourceCrashed("videohost");
             videoHost.Start();
             return videoHost;
         }
 
-        var audit = new AgentAuditSink(SendText);
         // Les messages du plugin-host pour le relais passent aussi par l'audit (cycle de vie des jobs).
         using var pluginHost = new PluginHostManager(pluginHostExe, helperExe, pluginsDir,
             json => { audit.ObserveOutgoingRelayMessage(json); SendText(json); }, helper);
-        using var psHost = new PsHostClient(psHostExe);
-        using var bridge = bridgeExe is null ? null : new WebRtcBridgeClient(bridgeExe);
+        // Le client du plugin-host est créé par PluginHostManager, sans audit : ses events le rapportent.
+        int? pluginHostPid = null;
+        pluginHost.OnReady += () => audit.ChildStarted("pluginhost", pluginHostPid = pluginHost.ProcessId);
+        pluginHost.OnExited += () => { audit.ChildExited("pluginhost", pluginHostPid); return Task.CompletedTask; };
+        using var psHost = new PsHostClient(psHostExe, audit);
+        using var bridge = bridgeExe is null ? null : new WebRtcBridgeClient(bridgeExe, audit);
         var dispatcher = new ToolDispatcher(new BuiltinTools(), pluginHost, psHost);
         using var router = new MessageRouter(
             SendText, dispatcher, pluginHost, helper,
@@ -74,6 +83,7 @@ public static class Program
             psHost: psHost,
             audit: audit,
             sendJsonLegacy: json => client?.SendJson(json));
+        routerRef = router;
         router.SetSessionCode(sessionCode);
         using var tray = new TrayIpcServer(router);
         router.TrayServer = tray;
@@ -89,9 +99,10 @@ public static class Program
             await router.HandleAsync(doc).ConfigureAwait(false);
         }
 
-        client = new AgentClient(relayUrl, sessionCode, token, OnMessage,
+        client = new AgentClient(relayUrls[0], sessionCode, token, OnMessage,
             onBinary: router.HandleBinary,
             onTlsInspection: router.NotifyTlsInspection,
+            relayUrls: relayUrls, relaysFilePath: relaysFile,
             onMuxFrame: async frame =>
             {
                 if (!MuxProtocol.IsJsonPayloadChannel(frame.Header.ChannelId))
@@ -114,7 +125,7 @@ public static class Program
         pluginHost.Start();
         _ = psHost.StartAsync();
         bridge?.Start();
-        using var turn = bridge is null ? null : new TurnConfigurator(bridge, relayUrl, sessionCode, token, cts.Token);
+        using var turn = bridge is null ? null : new TurnConfigurator(bridge, relayUrls[0], sessionCode, token, cts.Token);
         _ = turn?.StartAsync();
         tray.Start();
         log.Info($"[agent] démarrage session={sessionCode} relais={relayUrl}");

@@ -19,13 +19,18 @@ public sealed class PsHostClient : IDisposable
         WindowsRuntimeSettings.GetInt("Agent", "RWS_PS_SYSTEM_TIMEOUT_MS", 60000, 1000, 3600000, "PsSystemTimeoutMs"));
 
     private readonly string _exePath;
+    private readonly AgentAuditSink? _audit;
     private readonly Logger _log = Logger.Instance;
     private Process? _process;
     private TcpClient? _tcp;
     private JsonLineChannel? _channel;
     private int _nextId;
 
-    public PsHostClient(string exePath) => _exePath = exePath;
+    public PsHostClient(string exePath, AgentAuditSink? audit = null)
+    {
+        _exePath = exePath;
+        _audit = audit;
+    }
 
     public bool IsReady => _channel?.IsOpen == true;
 
@@ -36,6 +41,7 @@ public sealed class PsHostClient : IDisposable
         try
         {
             _process = JsonLineChannel.StartProcess(_exePath);
+            _audit?.ChildProcess("pshost", _process);
             var line = await _process.StandardOutput.ReadLineAsync().ConfigureAwait(false)
                 ?? throw new IOException("PowerShellHost terminé avant d'annoncer son port");
             var info = JsonSerializer.Deserialize(line, AgentJsonContext.Default.PsHostInfo)

@@ -19,6 +19,7 @@ public sealed class WebRtcBridgeClient : IDisposable
     private static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(15);
 
     private readonly string _exePath;
+    private readonly AgentAuditSink? _audit;
     private readonly Logger _log = Logger.Instance;
     private Process? _process;
     private JsonLineChannel? _channel;
@@ -28,7 +29,11 @@ public sealed class WebRtcBridgeClient : IDisposable
     public event Action<string, string>? OnConnectionState;
     public event Action<string, object?>? OnKeyframeRequest;
 
-    public WebRtcBridgeClient(string exePath) => _exePath = exePath;
+    public WebRtcBridgeClient(string exePath, AgentAuditSink? audit = null)
+    {
+        _exePath = exePath;
+        _audit = audit;
+    }
 
     public bool IsConnected => _channel?.IsOpen == true;
 
@@ -37,6 +42,7 @@ public sealed class WebRtcBridgeClient : IDisposable
         try
         {
             _process = JsonLineChannel.StartProcess(_exePath);
+            _audit?.ChildProcess("webrtc-bridge", _process);
             _channel = JsonLineChannel.ForProcess("webrtc-bridge", _process, replyProperty: "helperReply_");
             _channel.OnMessage += OnBridgeMessage;
             _channel.OnClosed += () => _log.Warn("[webrtc] bridge fermé.");

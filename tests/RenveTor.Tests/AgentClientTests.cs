@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -32,6 +34,24 @@ public class AgentClientTests
         var (again, _) = relay.NextConnection();
         Assert.Equal("ABC123", (await TestRelay.ReceiveTypeAsync(again, "session:join")).GetProperty("sessionCode").GetString());
         Assert.NotNull(client.WsDisconnectedSinceUtc);
+        cts.Cancel();
+        await run;
+    }
+
+    [Fact]
+    public async Task Rotates_to_the_next_relay_after_failures_on_the_first()
+    {
+        using var relay = new TestRelay();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var unreachable = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        await using var client = new AgentClient(unreachable, "abc123", relay.Token, _ => Task.CompletedTask,
+            relayUrls: new[] { unreachable, relay.Url });
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var run = client.RunAsync(cts.Token);
+        var (ws, _) = relay.NextConnection(20000);
+        Assert.Equal("ABC123", (await TestRelay.ReceiveTypeAsync(ws, "session:join")).GetProperty("sessionCode").GetString());
         cts.Cancel();
         await run;
     }

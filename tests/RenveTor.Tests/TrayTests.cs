@@ -68,4 +68,15 @@ public sealed class TrayTests : IDisposable
         await h.HandleAsync("""{"type":"support:request"}""");
         Assert.False(h.Expect("support:decision").GetProperty("approved").GetBoolean());
     }
+
+    [Fact]
+    public async Task The_tray_state_ends_with_its_connection()
+    {
+        standIn.WriteLine("""{"type":"status","controlMode":"auto","busy":false}""");
+        while (tray.ControlMode != "auto") await Task.Delay(20);
+        standIn.Dispose();
+        for (var i = 0; i < 100 && tray.ControlMode is not null; i++) await Task.Delay(50);
+        await h.HandleAsync("""{"type":"support:request"}""");
+        Assert.False(h.Expect("support:decision").GetProperty("approved").GetBoolean());
+    }
 }

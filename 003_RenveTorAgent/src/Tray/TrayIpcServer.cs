@@ -52,6 +52,9 @@ internal sealed class TrayIpcServer : IDisposable
                 Push(new JsonObject { ["type"] = "relay:status", ["connected"] = _router.IsConnectedToRelay() });
                 await closed.Task.WaitAsync(_cts.Token).ConfigureAwait(false);
                 _channel = null;
+                // L'état du tray (mode, occupé) ne survit pas à sa connexion.
+                ControlMode = null;
+                Busy = false;
                 _log.Info("[tray-ipc] tray déconnecté.");
             }
             catch (OperationCanceledException) { return; }
