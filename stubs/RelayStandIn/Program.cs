@@ -1,7 +1,9 @@
 // STAND-IN for the relay server (a server that commands other machines): not a rebuild of it.
 // One agent at a time on ws(s)://<urls>/ws: checks the Bearer token, answers session:join for its
 // session code, optionally runs the MUX handshake, prints what the agent sends, and sends each
-// JSON line typed on standard input. Lines starting with ':' are commands:
+// JSON line typed on standard input (once it has acked mux.ready, all it sends goes as MUX frames
+// to the agent's peer index: JSON on CONTROL, FB frames on FILE, RD frames on RDP). Lines starting
+// with ':' are commands:
 //   :fb <fileId> <path>   send the file as FB frames, from the last file:resume offset of that id
 //   :seal <password>      print the password sealed for the last agent:credential_key received
 //   :rd <tunnelId> <text> send the text (C escapes such as \r\n allowed) as one RD frame of that RDP tunnel
@@ -11,6 +13,7 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using RenveTor.Agent;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -27,11 +30,23 @@ var resumeOffsets = new System.Collections.Concurrent.ConcurrentDictionary<strin
 var downloads = new Dictionary<string, string?>();
 var lastFrames = new HashSet<string>();
 (string Kid, byte[] Spki)? credentialKey = null;
+const ushort agentPeerIndex = 1;
+const int muxMaxPayload = 1 << 20;
+var muxAcked = false;
 
 async Task Send(byte[] data, WebSocketMessageType type)
 {
     var ws = agent;
     if (ws is not { State: WebSocketState.Open }) { Console.WriteLine("!! no agent connected"); return; }
+    if (muxAcked)
+    {
+        // After mux.ready:ack the agent reads only MUX frames, addressed to its peer index.
+        var channel = type == WebSocketMessageType.Text ? MuxChannelId.Control
+            : MuxProtocol.LegacyBinaryChannel(data) ?? throw new InvalidOperationException("no MUX channel for this frame");
+        data = MuxProtocol.Encode(new MuxFrame(new MuxHeader(0, channel, MuxFlags.None, 0, agentPeerIndex,
+            MuxProtocol.LegacyBinaryStreamId(channel, data), MuxProtocol.PluginNone, MuxRoutingScope.UnicastPeer, 0), data), muxMaxPayload);
+        type = WebSocketMessageType.Binary;
+    }
     await sendLock.WaitAsync();
     try { await ws.SendAsync(data, type, true, CancellationToken.None); }
     finally { sendLock.Release(); }
@@ -53,6 +68,7 @@ app.Map("/ws", async context =>
     }
     using var ws = await context.WebSockets.AcceptWebSocketAsync();
     agent = ws;
+    muxAcked = false;
     Console.WriteLine("== agent connected");
     var buffer = new byte[1 << 20];
     var message = new MemoryStream();
@@ -108,12 +124,14 @@ async Task OnText(string text)
             if (asked == code)
             {
                 await SendJson(new { type = "session:joined", sessionCode = code });
-                if (mux) await SendJson(new { type = "mux.handshake", version = 1, agentPeerIndex = 1, maxPayloadBytes = 1 << 20 });
+                if (mux) await SendJson(new { type = "mux.handshake", version = MuxProtocol.Version, agentPeerIndex, maxPayloadBytes = muxMaxPayload });
             }
             else await SendJson(new { type = "session:error", error = "unknown_session", sessionCode = asked });
             break;
         case "mux.ready":
             await SendJson(new { type = "mux.ready:ack" });
+            muxAcked = true;
+            Console.WriteLine("== MUX ready: sending MUX frames from now on");
             break;
         case "file:offer":
             // A download from the agent: take it from the start.
