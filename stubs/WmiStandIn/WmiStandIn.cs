@@ -1,9 +1,9 @@
 // STAND-IN for the WMI service (winmgmt) of Windows: not a rebuild of it. An in-memory namespace
 // loaded from a JSON data file (wmi-data.json), served through the WMI COM interfaces to
 // RenveTor.Management.Cim, whose code runs unchanged over the ole32/oleaut32 stand-ins (native/).
-// It answers "SELECT * FROM Class [WHERE Prop = 'value']", GetObject, DeleteInstance and ExecMethod
-// on the methods the data declares. Register() hands its IWbemLocator class factory to ole32's
-// CoRegisterClassObject, so that CoCreateInstance(CLSID_WbemLocator) reaches it.
+// It answers "SELECT * FROM Class [WHERE Prop = 'value']" (or "SELECT A, B FROM ..."), GetObject,
+// DeleteInstance and ExecMethod on the methods the data declares. Register() hands its IWbemLocator
+// class factory to ole32's CoRegisterClassObject, so that CoCreateInstance(CLSID_WbemLocator) reaches it.
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
 using System.Text.Json;
@@ -204,7 +204,7 @@ internal sealed partial class WbemRepository(string ns)
     public string Server => Environment.MachineName;
     private Dictionary<string, WbemClass> Classes { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    [GeneratedRegex("""^\s*SELECT\s+\*\s+FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*(?:'((?:[^'\\]|\\.)*)'|"((?:[^"\\]|\\.)*)"|([\w.+-]+)))?\s*$""", RegexOptions.IgnoreCase)]
+    [GeneratedRegex("""^\s*SELECT\s+(\*|\w+(?:\s*,\s*\w+)*)\s+FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*(?:'((?:[^'\\]|\\.)*)'|"((?:[^"\\]|\\.)*)"|([\w.+-]+)))?\s*$""", RegexOptions.IgnoreCase)]
     private static partial Regex QueryRe();
 
     [GeneratedRegex("""\G(?:(?<=\.)|,)\s*(\w+)\s*=\s*(?:"((?:[^"\\]|\\.)*)"|([^,"]+))""")]
@@ -269,13 +269,16 @@ internal sealed partial class WbemRepository(string ns)
         rows = [];
         var q = QueryRe().Match(query);
         if (!q.Success) return WBEM_E_INVALID_QUERY;
-        if (!Classes.TryGetValue(q.Groups[1].Value, out var cls)) return WBEM_E_INVALID_CLASS;
-        string? literal = q.Groups[3].Success ? EscapeRe().Replace(q.Groups[3].Value, "$1")
-            : q.Groups[4].Success ? EscapeRe().Replace(q.Groups[4].Value, "$1")
-            : q.Groups[5].Success ? q.Groups[5].Value : null;
+        if (!Classes.TryGetValue(q.Groups[2].Value, out var cls)) return WBEM_E_INVALID_CLASS;
+        string? literal = q.Groups[4].Success ? EscapeRe().Replace(q.Groups[4].Value, "$1")
+            : q.Groups[5].Success ? EscapeRe().Replace(q.Groups[5].Value, "$1")
+            : q.Groups[6].Success ? q.Groups[6].Value : null;
         rows = cls.Instances
-            .Where(i => literal is null || string.Equals(WbemObject.Text(i.Props.GetValueOrDefault(q.Groups[2].Value)), literal, StringComparison.OrdinalIgnoreCase))
+            .Where(i => literal is null || string.Equals(WbemObject.Text(i.Props.GetValueOrDefault(q.Groups[3].Value)), literal, StringComparison.OrdinalIgnoreCase))
             .Select(i => i.Copy()).ToList();
+        // A row carries the columns asked, null where the instance has no value for one.
+        foreach (var column in q.Groups[1].Value.Split(',', StringSplitOptions.TrimEntries).Where(c => c != "*"))
+            foreach (var row in rows) row.Props.TryAdd(column, null);
         return 0;
     }
 

@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using RenveTor.Agent;
 using RenveTor.Management.Cim;
 using RenveTor.Stubs.Wmi;
 
@@ -50,5 +52,15 @@ public class CimStandInTests
         Assert.Null(cim.First("SELECT * FROM Win32_Share WHERE Name = 'Tools'"));
         Assert.Throws<COMException>(() => cim.Delete(share));
         Assert.Throws<COMException>(() => cim.InvokeClassMethod("Win32_Nope", "Create", new Dictionary<string, object?> { ["Name"] = "x" }));
+    }
+
+    [Fact]
+    public async Task The_services_tool_lists_the_services_of_the_data()
+    {
+        var result = await new BuiltinTools().ExecuteAsync("services", default);
+
+        Assert.True(result!.Ok, result.Error);
+        var update = ((JsonObject)result.Result!)["items"]!.AsArray()[2]!;
+        Assert.Equal("""{"name":"wuauserv","displayName":"Windows Update","state":"Stopped","startMode":"Manual"}""", update.ToJsonString());
     }
 }
