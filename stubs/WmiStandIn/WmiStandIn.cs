@@ -4,6 +4,7 @@
 // It answers "SELECT * FROM Class [WHERE Prop = 'value']" (or "SELECT A, B FROM ..."), GetObject,
 // DeleteInstance and ExecMethod on the methods the data declares. Register() hands its IWbemLocator
 // class factory to ole32's CoRegisterClassObject, so that CoCreateInstance(CLSID_WbemLocator) reaches it.
+// In a program that does not call it, such as the agent, StartupHook calls it (DOTNET_STARTUP_HOOKS).
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
 using System.Text.Json;
@@ -16,10 +17,14 @@ public static partial class WmiStandIn
     private static readonly Guid CLSID_WbemLocator = new("4590f811-1d3a-11d0-891f-00aa004b2e24");
     private static readonly StrategyBasedComWrappers Cw = new();
 
-    /// <summary>Loads the data file (default: wmi-data.json beside the program) and registers the locator.</summary>
+    /// <summary>
+    /// Loads the data file (default: the one WMI_STANDIN_DATA names, else wmi-data.json beside this
+    /// assembly) and registers the locator.
+    /// </summary>
     public static void Register(string? dataPath = null)
     {
-        var repo = WbemRepository.Load(dataPath ?? Path.Combine(AppContext.BaseDirectory, "wmi-data.json"));
+        var repo = WbemRepository.Load(dataPath ?? Environment.GetEnvironmentVariable("WMI_STANDIN_DATA")
+            ?? Path.Combine(Path.GetDirectoryName(typeof(WmiStandIn).Assembly.Location)!, "wmi-data.json"));
         nint factory = Expose<IClassFactory>(new WbemLocatorFactory(repo));
         try
         {
