@@ -372,6 +372,18 @@ public sealed class AgentClient : IAsyncDisposable
         return false;
     }
 
+    /// <summary>Liste de relais (séparés par des retours à la ligne ou des virgules) : Split + Trim + dedup, ordre préservé.</summary>
+    public static List<string> ParseRelayList(string raw)
+    {
+        var seen = new List<string>();
+        foreach (var part in raw.Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries))
+        {
+            var u = part.Trim();
+            if (u.Length > 0 && !seen.Contains(u)) seen.Add(u);
+        }
+        return seen;
+    }
+
     /// <summary>
     /// Re-lit le fichier des relais à chaque itération de <see cref="RunAsync"/>
     /// et conserve l'ordre fourni par le fichier (primaire en tête). Si le relais
@@ -385,13 +397,7 @@ public sealed class AgentClient : IAsyncDisposable
             if (!File.Exists(_relaysFilePath)) return;
             var raw = File.ReadAllText(_relaysFilePath);
             if (string.IsNullOrWhiteSpace(raw)) return;
-            // Split + Trim + dedup, ordre préservé.
-            var seen = new List<string>();
-            foreach (var part in raw.Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var u = part.Trim();
-                if (u.Length > 0 && !seen.Contains(u)) seen.Add(u);
-            }
+            var seen = ParseRelayList(raw);
             if (seen.Count == 0) return;
 
             // Comparaison insensible à l'ordre : si le set est identique (mêmes URLs

@@ -26,7 +26,7 @@ public static class Program
             return 2;
         }
         // Liste ordonnée des relais (séparés comme dans le fichier des relais) ; le premier est le primaire.
-        var relayUrls = relayUrl.Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var relayUrls = AgentClient.ParseRelayList(relayUrl);
         var relaysFile = WindowsRuntimeSettings.GetString("Agent", "RWS_RELAYS_FILE", "RelaysFile");
         var sessionCode = args[0];
         var token = WindowsRuntimeSettings.GetString("Host", "RWS_INSTALL_TOKEN", "", "InstallToken");
