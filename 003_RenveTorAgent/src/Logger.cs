@@ -13,11 +13,11 @@ namespace RenveTor.Agent
     public sealed class Logger : IDisposable
     {
         /// <summary>
-        /// The lazy init is not guarded by a lock, so two threads touching Instance first at the
-        /// same moment can each build a Logger.
+        /// Lazy&lt;T&gt; builds the Logger once, even when two threads touch Instance first at the
+        /// same moment.
         /// </summary>
-        private static Logger? _instance;
-        public static Logger Instance => _instance ??= new Logger();
+        private static readonly Lazy<Logger> _instance = new(() => new Logger());
+        public static Logger Instance => _instance.Value;
 
         private readonly object _lock = new();
         private StreamWriter? _fileWriter;

@@ -438,7 +438,7 @@ public sealed partial class MessageRouter : IDisposable
 
     private async Task OnDisplayResolutionAsync(string type, JsonElement root)
     {
-        var client = SelectVideoClientForControl("update");
+        var client = SelectVideoClientForControl(null);
         if (!await EnsureVideoClientReadyAsync(client, type).ConfigureAwait(false))
         {
             _log.Warn($"[router] {type} ignoré : client vidéo non prêt.");

@@ -71,21 +71,22 @@ public sealed class PluginHostManager : IPluginHostManager
     public event Action? OnReady
     {
         // Before initialization, handlers are buffered in the pending delegates and moved onto the
-        // client in EnsureInner; after it, they attach straight to the inner manager.
-        add { if (_inner != null) _inner.OnReady += value; else _pendingReady += value; }
-        remove { if (_inner != null) _inner.OnReady -= value; else _pendingReady -= value; }
+        // client in EnsureInner; after it, they attach straight to the inner manager. Both go under
+        // the init lock, so no handler lands in a pending field EnsureInner has already handed over.
+        add { lock (_initLock) { if (_inner != null) _inner.OnReady += value; else _pendingReady += value; } }
+        remove { lock (_initLock) { if (_inner != null) _inner.OnReady -= value; else _pendingReady -= value; } }
     }
 
     public event Func<Task>? OnExited
     {
-        add { if (_inner != null) _inner.OnExited += value; else _pendingExited += value; }
-        remove { if (_inner != null) _inner.OnExited -= value; else _pendingExited -= value; }
+        add { lock (_initLock) { if (_inner != null) _inner.OnExited += value; else _pendingExited += value; } }
+        remove { lock (_initLock) { if (_inner != null) _inner.OnExited -= value; else _pendingExited -= value; } }
     }
 
     public event Action? OnRescan
     {
-        add { if (_inner != null) _inner.OnRescan += value; else _pendingRescan += value; }
-        remove { if (_inner != null) _inner.OnRescan -= value; else _pendingRescan -= value; }
+        add { lock (_initLock) { if (_inner != null) _inner.OnRescan += value; else _pendingRescan += value; } }
+        remove { lock (_initLock) { if (_inner != null) _inner.OnRescan -= value; else _pendingRescan -= value; } }
     }
 
     public bool SupportsRpc(string method) => _inner?.SupportsRpc(method) ?? false;

@@ -123,9 +123,9 @@ internal sealed class TraceSink
             var o = new JsonObject();
             foreach (var kv in obj)
             {
-                var lower = kv.Key.ToLowerInvariant();
-                // Keys are lowercased before matching, so "Authorization" and "X-Api-Key" are
-                // masked as well.
+                var lower = kv.Key.ToLowerInvariant().Replace('-', '_');
+                // Keys are lowercased and their hyphens read as underscores before matching, so
+                // "Authorization" and "X-Api-Key" are masked as well.
                 if (lower.StartsWith("__secure", StringComparison.Ordinal) || IsSensitive(lower))
                 {
                     // The value is replaced whatever its type, so nested objects under a sensitive

@@ -267,8 +267,9 @@ internal static class VideoRegistrySettings
     }
 
     private static string? ReadRegistryValue(string name)
-        => ReadRegistryValue(Registry.LocalMachine, name)
-        ?? ReadRegistryValue(Registry.CurrentUser, name);
+        => ReadRegistryValue(Registry.LocalMachine, name) is { } machine && !string.IsNullOrWhiteSpace(machine)
+            ? machine
+            : ReadRegistryValue(Registry.CurrentUser, name);
 
     private static string? ReadRegistryValue(RegistryKey root, string name)
     {

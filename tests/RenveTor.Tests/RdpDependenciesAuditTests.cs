@@ -104,4 +104,15 @@ public class RdpDependenciesAuditTests
         Assert.True(harness.Sent.TryTake(out var next, 10000));
         Assert.Equal("rdp:list_sessions:result", next.GetProperty("type").GetString());
     }
+
+    [Fact]
+    public void Traced_bodies_mask_header_style_secret_keys()
+    {
+        System.Text.Json.Nodes.JsonObject? traced = null;
+        var sink = new TraceSink(ev => traced = ev);
+        sink.Start(bodies: true, filterType: null, ttlMs: 60000, hostBodiesAllowed: true);
+        sink.Capture("in_agent", JsonDocument.Parse("{\"type\":\"http:call\",\"headers\":{\"X-Api-Key\":\"k-123\",\"Accept\":\"json\"}}").RootElement, 80);
+        var headers = traced!["event"]!["body"]!["headers"]!;
+        Assert.Equal(("***", "json"), (headers["X-Api-Key"]!.GetValue<string>(), headers["Accept"]!.GetValue<string>()));
+    }
 }

@@ -66,9 +66,14 @@ public sealed class E2eCrypto : IDisposable
                     _salt,
                     System.Text.Encoding.ASCII.GetBytes("RenveTor-E2E-v1/video"));
                 // A completed handshake replaces any earlier session key, and the old AesGcm
-                // instance is disposed first.
-                _aead?.Dispose();
-                _aead = new AesGcm(key, TagBytes);
+                // instance is disposed first. The swap and the counter reset happen under the send
+                // lock, so no sender pairs the new key with the old counter.
+                lock (_sendLock)
+                {
+                    _aead?.Dispose();
+                    _aead = new AesGcm(key, TagBytes);
+                    _sendCounter = 0;
+                }
                 // The derived key buffer is wiped once the cipher has been built from it.
                 CryptographicOperations.ZeroMemory(key);
             }
@@ -80,9 +85,8 @@ public sealed class E2eCrypto : IDisposable
             // BeginHandshake creates a new one.
             _ephemeral.Dispose();
             _ephemeral = null;
-            // Resetting to 0 with a new key means the first frame under it carries counter 1,
-            // because the send path pre-increments.
-            Interlocked.Exchange(ref _sendCounter, 0);
+            // The counter was reset to 0 with the new key, so the first frame under it carries
+            // counter 1, because the send path pre-increments.
             return true;
         }
         catch (Exception)
@@ -99,13 +103,14 @@ public sealed class E2eCrypto : IDisposable
     /// <summary>Encrypts one frame: 12-byte nonce (counter in the first 8 bytes, little-endian) + ct + tag.</summary>
     public byte[]? EncryptFrame(ReadOnlySpan<byte> plaintext)
     {
-        var aead = _aead;
-        if (aead is null) return null;
+        AesGcm? aead;
         long counter;
         lock (_sendLock)
         {
-            // The increment happens under the lock so that concurrent senders never share a
-            // counter value, and therefore never share a nonce under one key.
+            // The key is read and the counter incremented under the lock so that concurrent
+            // senders never share a counter value, and therefore never share a nonce under one key.
+            aead = _aead;
+            if (aead is null) return null;
             counter = ++_sendCounter;
         }
         Span<byte> nonce = stackalloc byte[NonceBytes];
@@ -123,8 +128,7 @@ public sealed class E2eCrypto : IDisposable
     /// <summary>Encrypts one frame into the destination; returns the bytes written, or -1 when no session key exists.</summary>
     public int EncryptFrameInto(ReadOnlySpan<byte> plaintext, Span<byte> destination)
     {
-        var aead = _aead;
-        if (aead is null) return -1;
+        if (_aead is null) return -1;
         // Example: 100 plaintext bytes need 12 + 100 + 16 = 128 destination bytes. The layout is
         // identical to EncryptFrame.
         var total = NonceBytes + plaintext.Length + TagBytes;
@@ -133,9 +137,12 @@ public sealed class E2eCrypto : IDisposable
         var nonce = destination.Slice(0, NonceBytes);
         var ct = destination.Slice(NonceBytes, plaintext.Length);
         var tag = destination.Slice(NonceBytes + plaintext.Length, TagBytes);
+        AesGcm? aead;
         long counter;
         lock (_sendLock)
         {
+            aead = _aead;
+            if (aead is null) return -1;
             counter = ++_sendCounter;
         }
         WriteNonce(nonce, counter);

@@ -187,7 +187,7 @@ internal sealed class RdsLoopbackManager : IDisposable
             }
 
             // Track disconnection inattendue du process pour cleanup.
-            process.WaitForExitAsync().ContinueWith(t => _active.TryRemove(shadowId, out _), TaskScheduler.Default);
+            process.WaitForExitAsync().ContinueWith(t => { if (_active.TryRemove(shadowId, out var gone)) gone.Process.Dispose(); }, TaskScheduler.Default);
 
             // A session that could not be resolved still returns Ok=true with SessionId -1; the
             // caller must check SessionId before capturing.
