@@ -88,9 +88,9 @@ public static class ProxyTargetRegistry
         if (cfg.IsLocal)
             return CimClient.Local(namespaceName);
 
-        // Resolve already guarantees the request's credentialRef is absent or equal to the
-        // configured one, ignoring case.
-        var credentialRef = target.CredentialRef ?? cfg.CredentialRef;
+        // Resolve already guarantees the request's credentialRef is absent (or blank) or equal to
+        // the configured one, ignoring case.
+        var credentialRef = string.IsNullOrWhiteSpace(target.CredentialRef) ? cfg.CredentialRef : target.CredentialRef;
         var credential = string.IsNullOrWhiteSpace(credentialRef)
             ? null
             : ProxyCredentialVault.ResolveWindowsPassword(credentialRef);

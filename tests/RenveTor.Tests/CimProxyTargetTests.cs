@@ -90,6 +90,10 @@ public class CimProxyTargetTests : IDisposable
             Assert.Throws<UnauthorizedAccessException>(() => ProxyTargetRegistry.Resolve(new("srv01", null, null, "vault/other"), "cim"));
             Assert.Throws<UnauthorizedAccessException>(() => ProxyTargetRegistry.Resolve(new("ssh01", null, null, null), "cim"));
             Assert.Throws<InvalidOperationException>(() => ProxyTargetRegistry.Resolve(new("srv02", null, null, null), "cim"));
+            // A blank credentialRef in the request counts as none: the configured one is asked of the vault
+            // (here missing), not dropped for the process identity.
+            Assert.Throws<FileNotFoundException>(() => ProxyTargetRegistry.CreateCimClient(
+                FromParams("""{"target":{"id":"srv01","credentialRef":" "}}"""), CimNamespaces.CimV2));
         }
         finally
         {
