@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.Marshalling;
 using System.Runtime.Versioning;
 using RenveTor.Shared;
 
@@ -27,12 +28,14 @@ public sealed class CimClient : IDisposable
     private readonly IWbemServices _services;
     private readonly string _namespaceName;
     private readonly TimeSpan? _operationTimeout;
+    private readonly ProxyWindowsCredential? _credential;
 
-    private CimClient(IWbemServices services, string namespaceName, TimeSpan? operationTimeout)
+    private CimClient(IWbemServices services, string namespaceName, TimeSpan? operationTimeout, ProxyWindowsCredential? credential = null)
     {
         _services = services;
         _namespaceName = namespaceName;
         _operationTimeout = operationTimeout;
+        _credential = credential;
     }
 
     private static TimeSpan ResolveDefaultLocalTimeout()
@@ -131,9 +134,9 @@ public sealed class CimClient : IDisposable
         // Credentials are still passed to ConnectServer for a local name, but the local blanket is
         // applied.
         if (local) SetLocalProxyBlanket(services);
-        else SetRemoteProxyBlanket(services);
+        else SetRemoteProxyBlanket(services, credential);
 
-        return new CimClient(services, namespaceName, timeout);
+        return new CimClient(services, namespaceName, timeout, local ? null : credential);
     }
 
     public CimRows Query(string wql)
@@ -319,8 +322,11 @@ public sealed class CimClient : IDisposable
 
         var enumResult = WmiInterop.Wrap<IEnumWbemClassObject>(enumPtr)
             ?? throw new InvalidOperationException("ExecQuery a renvoyé un énumérateur nul.");
+        // The enumerator is a proxy of its own: with explicit credentials it needs their blanket too.
+        if (_credential is not null) SetRemoteProxyBlanket(enumResult, _credential);
 
         const int wbemS_TimedOut = 0x00040004;
+        const int wbemE_InvalidClass = unchecked((int)0x80041010);
 
         bool bounded = _operationTimeout is { } limit && limit > TimeSpan.Zero;
         // Each Next call waits at most 1 s, so a 250 ms limit gives 250 ms calls and a 5 s limit
@@ -349,8 +355,10 @@ public sealed class CimClient : IDisposable
                 throw new TimeoutException($"cim_timeout: en.Next({wql}) a dépassé {budgetMs} ms (budget total).");
             }
 
-            // A failed HRESULT ends the sequence quietly and is not thrown, so a caller sees the
-            // same result as for an empty result set.
+            // A failed HRESULT is thrown, so an error (access denied, a dropped connection) is not
+            // taken for the end of the results; only a class this machine lacks gives no rows.
+            if (hr < 0 && hr != wbemE_InvalidClass)
+                WmiInterop.Check(hr, $"IEnumWbemClassObject.Next({wql})");
             if (hr < 0 || returned == 0 || buffer[0] == 0)
             {
                 yield break;
@@ -396,9 +404,8 @@ public sealed class CimClient : IDisposable
                         var v = VariantConvert.FromObject(value);
                         try
                         {
-                            // The HRESULT from Put is ignored, so a parameter name or type that is
-                            // not accepted is dropped without any error.
-                            instance.Put(name, 0, in v, 0);
+                            // A parameter name or type that is not accepted fails the call.
+                            WmiInterop.Check(instance.Put(name, 0, in v, 0), $"IWbemClassObject.Put({methodName}.{name})");
                         }
                         finally
                         {
@@ -409,6 +416,9 @@ public sealed class CimClient : IDisposable
             }
         }
 
+        // Wrap gave the SpawnInstance reference to instance, so the action takes one of its own
+        // for the release below.
+        if (psIn != 0) Marshal.AddRef(psIn);
         nint ii = RunWithDeadline(() =>
         {
             try
@@ -459,25 +469,38 @@ public sealed class CimClient : IDisposable
         }
     }
 
-    private static void SetRemoteProxyBlanket(IWbemServices services)
+    private static unsafe void SetRemoteProxyBlanket<T>(T proxy, ProxyWindowsCredential? credential)
+        where T : class
     {
-        // RPC_C_AUTHN_WINNT + RPC_C_AUTHN_LEVEL_PKT_PRIVACY (6) + RPC_C_IMP_LEVEL_IMPERSONATE (3).
-        try
+        // RPC_C_AUTHN_WINNT + RPC_C_AUTHN_LEVEL_PKT_PRIVACY (6) + RPC_C_IMP_LEVEL_IMPERSONATE (3), on the
+        // native interface pointer the wrapper calls through, with the credential as identity when
+        // one is given (COM keeps no pointer to it). A failure is thrown.
+        nint punk = (nint)((IUnmanagedVirtualMethodTableProvider)proxy).GetVirtualMethodTableInfoForKey(typeof(T)).ThisPointer;
+        fixed (char* user = credential?.UserName, domain = credential?.Domain, password = credential?.Password)
         {
-            nint punk = WmiInterop.ComWrappers.GetOrCreateComInterfaceForObject(services, CreateComInterfaceFlags.None);
-            try
+            var identity = new CoAuthIdentity
             {
-                WmiInterop.CoSetProxyBlanket(punk, RPC_C_AUTHN_WINNT, RPC_C_AUTHZ_NONE, 0, RPC_C_AUTHN_LEVEL_PKT_PRIVACY, RPC_C_IMP_LEVEL_IMPERSONATE, 0, EOAC_NONE);
-            }
-            finally
-            {
-                Marshal.Release(punk);
-            }
+                User = user, UserLength = credential?.UserName.Length ?? 0,
+                Domain = domain, DomainLength = credential?.Domain?.Length ?? 0,
+                Password = password, PasswordLength = credential?.Password.Length ?? 0,
+                Flags = SEC_WINNT_AUTH_IDENTITY_UNICODE,
+            };
+            WmiInterop.Check(WmiInterop.CoSetProxyBlanket(punk, RPC_C_AUTHN_WINNT, RPC_C_AUTHZ_NONE, 0, RPC_C_AUTHN_LEVEL_PKT_PRIVACY,
+                RPC_C_IMP_LEVEL_IMPERSONATE, credential is null ? 0 : (nint)(&identity), EOAC_NONE), "CoSetProxyBlanket");
         }
-        catch
-        {
-            // Échec non bloquant.
-        }
+    }
+
+    /// <summary>COAUTHIDENTITY (SEC_WINNT_AUTH_IDENTITY_W): the identity of a proxy blanket.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private unsafe struct CoAuthIdentity
+    {
+        public char* User;
+        public int UserLength;
+        public char* Domain;
+        public int DomainLength;
+        public char* Password;
+        public int PasswordLength;
+        public int Flags;
     }
 
     private const int RPC_C_AUTHN_WINNT = 10;
@@ -485,6 +508,7 @@ public sealed class CimClient : IDisposable
     private const int RPC_C_AUTHN_LEVEL_PKT_PRIVACY = 6;
     private const int RPC_C_IMP_LEVEL_IMPERSONATE = 3;
     private const uint EOAC_NONE = 0u;
+    private const int SEC_WINNT_AUTH_IDENTITY_UNICODE = 2;
 
     #endregion
 }

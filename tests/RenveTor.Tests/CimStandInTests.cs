@@ -31,6 +31,8 @@ public class CimStandInTests
 
         Assert.Empty(cim.Query("SELECT * FROM Win32_Nope"));
         Assert.Null(cim.First("SELECT * FROM Win32_Nope"));
+        // A failed enumeration is an error, not an empty result.
+        Assert.Throws<COMException>(() => cim.Query("SELEC * FROM Win32_Service"));
     }
 
     [Fact]
