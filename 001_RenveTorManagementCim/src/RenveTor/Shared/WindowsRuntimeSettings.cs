@@ -283,15 +283,17 @@ internal static class WindowsRuntimeSettings
         {
             // The machine value wins over the user value when both exist. The user value is then
             // cleared without ever being written.
-            var value = Clean(Environment.GetEnvironmentVariable(setting.EnvName, EnvironmentVariableTarget.Machine))
+            var machineValue = Clean(Environment.GetEnvironmentVariable(setting.EnvName, EnvironmentVariableTarget.Machine));
+            var value = machineValue
                 ?? Clean(Environment.GetEnvironmentVariable(setting.EnvName, EnvironmentVariableTarget.User));
             if (value == null)
                 continue;
 
-            // If any registry layer already holds a value, the registry is left unchanged and the
+            // If a registry layer already holds a value, the registry is left unchanged and the
             // environment copy is still cleared. The registry value takes precedence in GetString
-            // anyway, so clearing does not change the effective setting.
-            var alreadyConfigured = HasConfiguredRegistryValue(setting);
+            // anyway, so clearing does not change the effective setting. A machine variable counts
+            // only the machine layers: the migrating user's own value reaches no service or other user.
+            var alreadyConfigured = HasConfiguredRegistryValue(setting, includeUser: machineValue == null);
             // When the write fails, the variables are left in place so the setting is not lost.
             // The loop then moves on to the next entry.
             if (!alreadyConfigured && !TryWriteLocalRegistryValue(setting, value))
@@ -383,11 +385,11 @@ internal static class WindowsRuntimeSettings
     /// <summary>
     /// Reads the same three registry layers as GetString, with the same null-on-error rule.
     /// </summary>
-    private static bool HasConfiguredRegistryValue(SettingSpec spec, bool includePolicies = true)
+    private static bool HasConfiguredRegistryValue(SettingSpec spec, bool includePolicies = true, bool includeUser = true)
     {
         return (includePolicies && ReadRegistryValue(Registry.LocalMachine, $@"{PoliciesRoot}\{spec.Scope}", spec.ValueName) != null)
             || ReadRegistryValue(Registry.LocalMachine, $@"{LocalRoot}\{spec.Scope}", spec.ValueName) != null
-            || ReadRegistryValue(Registry.CurrentUser, $@"{LocalRoot}\{spec.Scope}", spec.ValueName) != null;
+            || (includeUser && ReadRegistryValue(Registry.CurrentUser, $@"{LocalRoot}\{spec.Scope}", spec.ValueName) != null);
     }
 
     private static bool TryWriteLocalRegistryValue(SettingSpec spec, string value)
@@ -400,9 +402,9 @@ internal static class WindowsRuntimeSettings
             if (key == null)
                 return false;
 
-            // Text that parses as a 32-bit integer is stored as REG_DWORD. Anything else,
-            // including numbers outside the int range, is stored as REG_SZ. Both forms read back
-            // the same through FormatRegistryValue.
+            // A 32-bit integer written as it reads back ("42", "-5") is stored as REG_DWORD.
+            // Anything else, including "007", "+5" and numbers outside the int range, is stored as
+            // REG_SZ. Both forms read back the same through FormatRegistryValue.
             key.SetValue(spec.ValueName, value, IsInteger(value) ? RegistryValueKind.DWord : RegistryValueKind.String);
             return true;
         }
@@ -433,5 +435,6 @@ internal static class WindowsRuntimeSettings
     }
 
     private static bool IsInteger(string value)
-        => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
+        => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)
+           && number.ToString(CultureInfo.InvariantCulture) == value;
 }
