@@ -209,10 +209,16 @@ public sealed class PluginManifestScanner
 
     private static int CompareVersions(string a, string b)
     {
-        // Every run of digits is a part, so prerelease suffixes add more parts; "1.2" and "1.2.0"
-        // compare equal on parts, and the ordinal compare then breaks the tie.
+        // Every run of digits is a part; "1.2" and "1.2.0" compare equal on parts, and the ordinal
+        // compare then breaks the tie. A prerelease ("1.2.0-rc.1") ranks below its release.
         static int[] Parts(string v) => Regex.Matches(v ?? "", @"\d+").Cast<Match>()
             .Select(m => int.TryParse(m.Value, out var n) ? n : 0).ToArray();
+        int da = a.IndexOf('-'), db = b.IndexOf('-');
+        if ((da < 0) != (db < 0))
+        {
+            var core = CompareVersions(da < 0 ? a : a[..da], db < 0 ? b : b[..db]);
+            return core != 0 ? core : (da < 0 ? 1 : -1);
+        }
         var pa = Parts(a); var pb = Parts(b);
         for (var i = 0; i < Math.Max(pa.Length, pb.Length); i++)
         {
@@ -289,11 +295,12 @@ public sealed class PluginManifestScanner
                         var l2 = lines[j];
                         if (string.IsNullOrWhiteSpace(l2)) { j++; continue; }
                         int ind2 = l2.Length - l2.TrimStart().Length;
-                        // Item properties must be indented more deeply than the dash; a new dash
-                        // at any depth ends the item.
+                        // Item properties must be indented more deeply than the dash; a dash at
+                        // the item's depth or less ends the item, a deeper one is an entry of a
+                        // nested list and is skipped.
                         if (ind2 <= curIndent) break;
                         var t2 = l2.TrimStart();
-                        if (t2.StartsWith("- ")) break;
+                        if (t2.StartsWith("- ")) { j++; continue; }
                         var cm = Regex.Match(t2, @"^capability\s*:\s*[""']?([^\s""'#]+)");
                         if (cm.Success) { cap = cm.Groups[1].Value; j++; continue; }
                         var dm = Regex.Match(t2, @"^destructive\s*:\s*(true|false)", RegexOptions.IgnoreCase);

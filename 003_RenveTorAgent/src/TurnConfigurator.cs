@@ -144,7 +144,7 @@ public sealed class TurnConfigurator : IDisposable
 
             // A ttl that is absent or not an Int32 (a string, or a fractional number) falls back
             // to 300 s.
-            var ttl = root.TryGetProperty("ttl", out var ttlEl) && ttlEl.TryGetInt32(out var t) ? t : DefaultTtlSeconds;
+            var ttl = root.TryGetProperty("ttl", out var ttlEl) && ttlEl.ValueKind == JsonValueKind.Number && ttlEl.TryGetInt32(out var t) ? t : DefaultTtlSeconds;
             return (list, ttl);
         }
         catch (Exception ex)

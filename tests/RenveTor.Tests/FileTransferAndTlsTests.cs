@@ -59,6 +59,35 @@ public class FileTransferAndTlsTests
     }
 
     [Fact]
+    public async Task An_upload_offered_again_resumes_at_its_acked_offset_and_leaves_the_file_free()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "rws-dl-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("RWS_FILE_DOWNLOAD_DIR", dir);
+        try
+        {
+            using var harness = new RouterHarness();
+            await harness.JoinAsync();
+            var bytes = RandomNumberGenerator.GetBytes(3000);
+            var id = Guid.NewGuid().ToString("N");
+            var offer = $$"""{"type":"file:offer","fileId":"{{id}}","name":"again.bin","size":{{bytes.Length}},"sha256":"{{Sha256(bytes)}}"}""";
+            await harness.HandleAsync(offer);
+            harness.Expect("file:resume");
+            await Task.Delay(600); // past the ack interval: the first chunk is acked.
+            harness.Router.HandleBinary(FbFrame(id, 0, bytes[..1000], last: false));
+            Assert.Equal(1000, harness.Expect("file:ack").GetProperty("ackedOffset").GetInt64());
+            // The connection drops and the viewer offers the same file again while the receive is still open.
+            await harness.HandleAsync(offer);
+            Assert.Equal(1000, harness.Expect("file:resume").GetProperty("ackedOffset").GetInt64());
+            harness.Router.HandleBinary(FbFrame(id, 1000, bytes[1000..], last: true));
+            await harness.HandleAsync($$"""{"type":"file:done","fileId":"{{id}}","sha256":"{{Sha256(bytes)}}"}""");
+            Assert.True(harness.Expect("file:complete").GetProperty("ok").GetBoolean());
+            using var kept = File.Open(Path.Combine(dir, "again.bin"), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            Assert.Equal(bytes.Length, kept.Length);
+        }
+        finally { Environment.SetEnvironmentVariable("RWS_FILE_DOWNLOAD_DIR", null); }
+    }
+
+    [Fact]
     public async Task A_requested_file_comes_as_FB_frames_that_hash_to_the_sha256_of_file_done()
     {
         var path = Path.GetTempFileName();
@@ -80,6 +109,25 @@ public class FileTransferAndTlsTests
         }
         Assert.Equal(Sha256(File.ReadAllBytes(path)), doneSha);
         Assert.Equal(doneSha, Sha256(received.ToArray()));
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task A_file_requested_again_while_its_first_send_waits_is_sent_by_the_new_send()
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(100_000));
+        using var harness = new RouterHarness();
+        await harness.JoinAsync();
+        var id = Guid.NewGuid().ToString("N");
+        var request = $$"""{"type":"file:request","fileId":"{{id}}","path":"{{path}}"}""";
+        await harness.HandleAsync(request);
+        harness.Expect("file:offer");
+        // The second request cancels the first send, which ends while the new one runs.
+        await harness.HandleAsync(request);
+        harness.Expect("file:offer");
+        await harness.HandleAsync($$"""{"type":"file:resume","fileId":"{{id}}","ackedOffset":0}""");
+        Assert.Equal(Sha256(File.ReadAllBytes(path)), harness.Expect("file:done").GetProperty("sha256").GetString());
         File.Delete(path);
     }
 

@@ -48,15 +48,32 @@ public class PsHostAndWebRtcTests
         Assert.Equal("r3", unknown.GetProperty("requestId").GetString());
     }
 
-    [Fact]
-    public async Task Webrtc_signalling_and_turn_servers_go_through_the_bridge()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // a relay that sends its ttl as a JSON string: its TURN servers are taken all the same
+    public async Task Webrtc_signalling_and_turn_servers_go_through_the_bridge(bool ttlAsString)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var relayUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
         probe.Stop();
-        using var relay = new StandInProcess("RelayStandIn", "--urls", relayUrl, "--token", "secret", "--code", "ABC123",
+        using var relay = ttlAsString ? null : new StandInProcess("RelayStandIn", "--urls", relayUrl, "--token", "secret", "--code", "ABC123",
             "--out", Path.Combine(Path.GetTempPath(), "relay-" + Guid.NewGuid()));
+        using var stringTtlRelay = new HttpListener();
+        if (ttlAsString)
+        {
+            stringTtlRelay.Prefixes.Add(relayUrl + "/");
+            stringTtlRelay.Start();
+            _ = Task.Run(async () =>
+            {
+                while (stringTtlRelay.IsListening)
+                {
+                    var ctx = await stringTtlRelay.GetContextAsync();
+                    await ctx.Response.OutputStream.WriteAsync("""{"iceServers":[{"urls":"turn:127.0.0.1:3478","username":"u","credential":"c"}],"ttl":"600"}"""u8.ToArray());
+                    ctx.Response.Close();
+                }
+            });
+        }
         await WaitForTurnEndpointAsync(relayUrl);
 
         using var bridge = new WebRtcBridgeClient(StandInProcess.Exe("WebRtcBridgeStandIn"));

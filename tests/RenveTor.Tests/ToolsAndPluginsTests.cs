@@ -60,6 +60,30 @@ public class ToolsAndPluginsTests
     }
 
     [Fact]
+    public async Task A_nested_list_in_a_manifest_tool_is_not_announced_as_tools()
+    {
+        var plugins = Path.Combine(Path.GetTempPath(), "rws-plugins-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(plugins, "demo"));
+        File.WriteAllText(Path.Combine(plugins, "demo", "manifest.yaml"), """
+            id: demo
+            runtime: static-aot
+            contributes:
+              tools:
+                - name: demo_status
+                  tags:
+                    - network
+                    - readonly
+                  destructive: false
+            """);
+        using var h = new RouterHarness(pluginHostExe: HostStandIn, pluginsDir: plugins);
+        await h.JoinAsync();
+        h.PluginHost.Start();
+        var caps = h.Expect("plugin").GetProperty("payload").GetProperty("capabilities");
+        Assert.Equal("""[{"name":"demo_status","destructive":false}]""", caps.GetProperty("plugins")[0].GetProperty("tools").GetRawText());
+        Directory.Delete(plugins, recursive: true);
+    }
+
+    [Fact]
     public async Task Unload_and_snapshot_answer_from_the_host()
     {
         using var h = await JoinedWithHostAsync();

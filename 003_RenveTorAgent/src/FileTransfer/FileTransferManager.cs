@@ -585,6 +585,9 @@ public sealed class FileTransferManager : IDisposable
         {
             lock (_lock)
             {
+                // Nouvel offer d'un fileId encore en réception : le flux précédent est fermé avant de rouvrir le .part.
+                _stream?.Dispose();
+                _hash?.Dispose();
                 _finalName = SanitizeName(name);
                 _expectedSize = size;
                 _expectedSha = sha256;
@@ -895,7 +898,8 @@ public sealed class FileTransferManager : IDisposable
             }
             finally
             {
-                _owner._sends.TryRemove(_fileId, out _);
+                // Seulement cet envoi : un nouvel envoi du même fileId a pu le remplacer.
+                _owner._sends.TryRemove(new KeyValuePair<string, SendState>(_fileId, this));
                 _ackSignal.Dispose();
             }
         }
