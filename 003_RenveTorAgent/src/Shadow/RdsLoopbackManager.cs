@@ -187,7 +187,7 @@ internal sealed class RdsLoopbackManager : IDisposable
             }
 
             // Track disconnection inattendue du process pour cleanup.
-            process.WaitForExitAsync().ContinueWith(t => { if (_active.TryRemove(shadowId, out var gone)) gone.Process.Dispose(); }, TaskScheduler.Default);
+            process.WaitForExitAsync().ContinueWith(t => KillEntry(shadowId), TaskScheduler.Default);
 
             // A session that could not be resolved still returns Ok=true with SessionId -1; the
             // caller must check SessionId before capturing.
@@ -236,7 +236,7 @@ internal sealed class RdsLoopbackManager : IDisposable
     private void KillEntry(string shadowId)
     {
         // Same removal and kill as Stop, but errors are swallowed and nothing is logged; used on
-        // Start's failure paths.
+        // Start's failure paths and when the client exits on its own (no kill then, only Dispose).
         if (_active.TryRemove(shadowId, out var entry))
         {
             try
