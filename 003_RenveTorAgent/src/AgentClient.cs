@@ -77,7 +77,7 @@ public sealed class AgentClient : IAsyncDisposable
 
     // Taille max de charge utile MUX : 16 MiB par défaut, réduite si le relais
     // annonce une valeur plus petite dans `mux.handshake`.
-    private int _muxMaxPayloadBytes = 16777216;
+    private int _muxMaxPayloadBytes = MuxProtocol.DefaultMaxPayloadBytes;
 
     // ── Handshake MUX ──
     // mux.handshake reçu ⇒ mux.ready renvoyé. Le data-plane MUX (frames binaires)
@@ -639,7 +639,7 @@ public sealed class AgentClient : IAsyncDisposable
     {
         Volatile.Write(ref _muxReady, 0);
         _muxAgentPeerIdx = 0;
-        _muxMaxPayloadBytes = 16777216;
+        _muxMaxPayloadBytes = MuxProtocol.DefaultMaxPayloadBytes;
     }
 
     /// <summary>
@@ -657,7 +657,7 @@ public sealed class AgentClient : IAsyncDisposable
         // Seule la version 1 est supportée : un autre numéro est ignoré sans
         // bloquer la session.
         int version = TryReadInt32(root, "version", out var parsedVersion) ? parsedVersion : 0;
-        if (version != 1)
+        if (version != MuxProtocol.Version)
         {
             _log.Warn($"[mux] Handshake ignoré : version={version} attendue=1.");
             return true;
@@ -665,12 +665,12 @@ public sealed class AgentClient : IAsyncDisposable
 
         if (TryReadInt32(root, "maxPayloadBytes", out var advertisedMaxPayload) && advertisedMaxPayload > 0)
         {
-            _muxMaxPayloadBytes = Math.Min(advertisedMaxPayload, 16777216);
+            _muxMaxPayloadBytes = Math.Min(advertisedMaxPayload, MuxProtocol.DefaultMaxPayloadBytes);
         }
         else
         {
             // Valeur par défaut si non annoncée.
-            _muxMaxPayloadBytes = 16777216;
+            _muxMaxPayloadBytes = MuxProtocol.DefaultMaxPayloadBytes;
         }
 
         if (TryReadInt32(root, "agentPeerIndex", out var agentPeerIdx) || TryReadInt32(root, "agentPeerIdx", out agentPeerIdx))
@@ -720,8 +720,8 @@ public sealed class AgentClient : IAsyncDisposable
         {
             writer.WriteStartObject();
             writer.WriteString("type", "mux.ready");
-            writer.WriteNumber("version", 1);
-            writer.WriteNumber("headerSize", 25);
+            writer.WriteNumber("version", MuxProtocol.Version);
+            writer.WriteNumber("headerSize", MuxProtocol.HeaderSize);
             writer.WriteNumber("maxPayloadBytes", maxPayloadBytes);
 
             writer.WriteStartArray("channels");
@@ -781,7 +781,7 @@ public sealed class AgentClient : IAsyncDisposable
             {
                 writer.WriteStartObject();
                 writer.WriteString("type", "mux.pong");
-                writer.WriteNumber("version", 1);
+                writer.WriteNumber("version", MuxProtocol.Version);
                 if (root.TryGetProperty("id", out var idEl)) { writer.WritePropertyName("id"); idEl.WriteTo(writer); }
                 if (root.TryGetProperty("ts", out var tsEl)) { writer.WritePropertyName("ts"); tsEl.WriteTo(writer); }
                 writer.WriteEndObject();
@@ -882,7 +882,7 @@ public sealed class AgentClient : IAsyncDisposable
         SendJson(json);
     }
 
-    public void SendMux(MuxChannelId channel, byte[]? payload, MuxFlags flags = MuxFlags.None, ushort toPeerIdx = 0, uint streamId = 0, ushort pluginId = ushort.MaxValue, MuxRoutingScope routingScope = MuxRoutingScope.UnicastPeer, ushort targetOperatorId = 0)
+    public void SendMux(MuxChannelId channel, byte[]? payload, MuxFlags flags = MuxFlags.None, ushort toPeerIdx = 0, uint streamId = 0, ushort pluginId = MuxProtocol.PluginNone, MuxRoutingScope routingScope = MuxRoutingScope.UnicastPeer, ushort targetOperatorId = 0)
     {
         var header = new MuxHeader(
             (uint)(payload?.Length ?? 0), channel, flags,

@@ -154,13 +154,13 @@ async Task OnText(string text)
 
 async Task OnBinary(byte[] data)
 {
-    if (data.Length >= 25 && data[0] == 'R' && data[1] == 'W' && data[2] == 'S' && data[3] == 0)
+    if (data.Length >= MuxProtocol.HeaderSize && data[0] == 'R' && data[1] == 'W' && data[2] == 'S' && data[3] == 0)
     {
         var channel = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(8, 2));
         var flags = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(10, 2));
-        Console.WriteLine($"<< [bin] MUX channel={channel} flags=0x{flags:X} payload={data.Length - 25}");
+        Console.WriteLine($"<< [bin] MUX channel={channel} flags=0x{flags:X} payload={data.Length - MuxProtocol.HeaderSize}");
         // Channel 0 (CONTROL) carries the agent's JSON once MUX is ready.
-        if (channel == 0) await OnText(Encoding.UTF8.GetString(data, 25, data.Length - 25));
+        if (channel == 0) await OnText(Encoding.UTF8.GetString(data, MuxProtocol.HeaderSize, data.Length - MuxProtocol.HeaderSize));
         return;
     }
     if (data.Length >= 10 && data[0] == 'V' && data[1] == 'B')
