@@ -334,7 +334,7 @@ public sealed class AgentClient : IAsyncDisposable
             // se reconnectent ensemble après une coupure relay. Plancher à 1 s.
             var rawDelay = (int)Math.Min(MaxDelayMs, BaseDelayMs * Math.Pow(2, Math.Max(0, consecutiveFailures - 1)));
             var jitter = (int)(rawDelay * 0.2 * (Random.Shared.NextDouble() * 2.0 - 1.0));
-            var effectiveDelay = Math.Max(1_000, (int)rawDelay + jitter);
+            var effectiveDelay = Math.Max(1_000, rawDelay + jitter);
             _log.Info($"[ws] ws.retry backoff={effectiveDelay}ms (échecs consécutifs={consecutiveFailures}, relais={_currentRelayIdx + 1}/{_relayUrls.Count})");
 
             try { await Task.Delay(effectiveDelay, ct).ConfigureAwait(false); }
@@ -1008,8 +1008,7 @@ public sealed class AgentClient : IAsyncDisposable
             DefaultMuxBulkQueueCapacity,
             min: 4,
             max: DefaultMuxReliableQueueCapacity);
-        var binaryQueueCap = RenveTor.Shared.WindowsRuntimeSettings.GetInt("Agent", "RWS_WS_BINARY_QUEUE_CAPACITY", DefaultBinaryQueueCapacity, 1, 256, "WsBinaryQueueCapacity");
-        _binaryQueueCapacity = binaryQueueCap;
+        _binaryQueueCapacity = RenveTor.Shared.WindowsRuntimeSettings.GetInt("Agent", "RWS_WS_BINARY_QUEUE_CAPACITY", DefaultBinaryQueueCapacity, 1, 256, "WsBinaryQueueCapacity");
         lock (_binaryQueueLock)
         {
             _binaryQueue = new LinkedList<OutgoingFrame>();

@@ -405,8 +405,7 @@ public sealed class MuxFrame
     internal MuxFrame(MuxHeader header, byte[]? payload, bool skipValidation)
     {
         Payload = payload ?? Array.Empty<byte>();
-        var normalized = header with { PayloadLength = checked((uint)Payload.Length) };
-        Header = normalized;
+        Header = header with { PayloadLength = checked((uint)Payload.Length) };
         if (!skipValidation)
         {
             MuxProtocol.ValidateHeader(Header, Payload.Length);
