@@ -37,7 +37,7 @@ public sealed class E2eCrypto : IDisposable
     /// <summary>Fresh salt 32 bytes → base64.</summary>
     public string GenerateSalt()
     {
-        _salt = RandomNumberGenerator.GetBytes(32);
+        _salt = RandomNumberGenerator.GetBytes(SaltBytes);
         return Convert.ToBase64String(_salt);
     }
 
