@@ -81,12 +81,12 @@ public static class TlsInspectionDetector
         {
             // Equal subject and issuer are taken as self-signed. No signature is checked, and the
             // comparison ignores case.
-            var rootIsSelfSignedNonPublic = string.Equals(root.Subject, root.Issuer, StringComparison.OrdinalIgnoreCase);
+            var rootIsSelfSigned = string.Equals(root.Subject, root.Issuer, StringComparison.OrdinalIgnoreCase);
             var rootLower = (root.Subject ?? "").ToLowerInvariant();
             // Hints are plain substrings of the lowercased subject. Any root whose name merely
             // contains a hint, such as "amazon", counts as public.
             var looksPublic = PublicCaHints.Any(h => rootLower.Contains(h));
-            if (rootIsSelfSignedNonPublic && !looksPublic)
+            if (rootIsSelfSigned && !looksPublic)
                 return new(true, fingerprint, issuer, subject, $"non_public_root:{Truncate(root.Subject, 120)}");
         }
 
