@@ -802,9 +802,9 @@ public sealed class AgentClient : IAsyncDisposable
     /// </summary>
     private async Task ReadStallWatchdogAsync(CancellationToken ct)
     {
-        var userDefaultString = RenveTor.Shared.WindowsRuntimeSettings.GetString("Agent","RWS_WS_READ_STALL_MS", "WsReadStallMs");
+        var stallSetting = RenveTor.Shared.WindowsRuntimeSettings.GetString("Agent","RWS_WS_READ_STALL_MS", "WsReadStallMs");
         var stallMs = ReadStallDefaultMs;
-        if (!string.IsNullOrWhiteSpace(userDefaultString) && int.TryParse(userDefaultString, out var parsed))
+        if (!string.IsNullOrWhiteSpace(stallSetting) && int.TryParse(stallSetting, out var parsed))
         {
             stallMs = parsed <= 0 ? 0 : Math.Clamp(parsed, ConnectTimeoutMs, 600_000);
         }
