@@ -90,8 +90,8 @@ public sealed partial class AgentAuditSink
     {
         var fields = new JsonObject
         {
-            ["tool"] = Bound(tool, MaxPending),
-            ["requestId"] = Bound(requestId, MaxPending),
+            ["tool"] = Bound(tool, 128),
+            ["requestId"] = Bound(requestId, 128),
             ["params"] = SummarizeParams(@params)
         };
         Emit("agent_tool_requested", fields);
@@ -101,8 +101,8 @@ public sealed partial class AgentAuditSink
     {
         var fields = new JsonObject
         {
-            ["tool"] = Bound(tool, MaxPending),
-            ["requestId"] = Bound(requestId, MaxPending),
+            ["tool"] = Bound(tool, 128),
+            ["requestId"] = Bound(requestId, 128),
             ["reason"] = Bound(ScrubText(reason), 256)
         };
         Emit("agent_tool_denied", fields);
@@ -112,8 +112,8 @@ public sealed partial class AgentAuditSink
     {
         var fields = new JsonObject
         {
-            ["tool"] = Bound(tool, MaxPending),
-            ["requestId"] = Bound(requestId, MaxPending),
+            ["tool"] = Bound(tool, 128),
+            ["requestId"] = Bound(requestId, 128),
             ["ok"] = ok
         };
         if (!ok && !string.IsNullOrWhiteSpace(error))
@@ -133,8 +133,8 @@ public sealed partial class AgentAuditSink
 
         var fields = new JsonObject
         {
-            ["tool"] = Bound(tool, MaxPending),
-            ["requestId"] = Bound(requestId, MaxPending),
+            ["tool"] = Bound(tool, 128),
+            ["requestId"] = Bound(requestId, 128),
             ["ok"] = ok
         };
         AddString(fields, "psSessionId", GetString(@params, "psSessionId", "sessionId"));
@@ -173,8 +173,8 @@ public sealed partial class AgentAuditSink
     {
         var fields = new JsonObject
         {
-            ["requestId"] = Bound(requestId, MaxPending),
-            ["psSessionId"] = Bound(sessionId, MaxPending),
+            ["requestId"] = Bound(requestId, 128),
+            ["psSessionId"] = Bound(sessionId, 128),
             ["ok"] = ok
         };
         if (sinceSeq is not null)
@@ -209,8 +209,8 @@ public sealed partial class AgentAuditSink
 
             Emit($"agent_plugin_job_{SafeAction(eventType)}", new JsonObject
             {
-                ["pluginId"] = Bound(pluginId, MaxPending),
-                ["jobId"] = Bound(jobId, MaxPending)
+                ["pluginId"] = Bound(pluginId, 128),
+                ["jobId"] = Bound(jobId, 128)
             });
         }
         catch
@@ -266,7 +266,7 @@ public sealed partial class AgentAuditSink
     /// </summary>
     private static string SafeAction(string action)
     {
-        var chars = new char[Math.Min(action.Length, MaxPending)];
+        var chars = new char[Math.Min(action.Length, 128)];
         for (var i = 0; i < chars.Length; i++)
             chars[i] = char.IsAsciiLetterOrDigit(action[i]) ? char.ToLowerInvariant(action[i]) : '_';
         return chars.Length == 0 ? "unknown" : new string(chars);
@@ -286,13 +286,13 @@ public sealed partial class AgentAuditSink
             var t = new JsonObject();
             foreach (var k in new[] { "id", "kind", "protocol", "credentialRef" })
                 if (target.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String)
-                    t[k] = Bound(v.GetString() ?? "", MaxPending);
+                    t[k] = Bound(v.GetString() ?? "", 128);
             if (t.Count > 0) summary["target"] = t;
         }
 
         foreach (var known in new[] { "targetId", "sshTargetId", "sqlTargetId", "credentialRef", "psSessionId", "sessionId", "label", "context", "vmName" })
             if (@params.TryGetProperty(known, out var v) && v.ValueKind == JsonValueKind.String)
-                summary[known] = Bound(v.GetString() ?? "", MaxPending);
+                summary[known] = Bound(v.GetString() ?? "", 128);
 
         if (@params.TryGetProperty("timeoutMs", out var timeoutMs) && timeoutMs.ValueKind == JsonValueKind.Number && timeoutMs.TryGetInt32(out var timeout))
             summary["timeoutMs"] = timeout;
@@ -349,7 +349,7 @@ public sealed partial class AgentAuditSink
 
     private static void AddString(JsonObject fields, string key, string? value)
     {
-        if (!string.IsNullOrWhiteSpace(value)) fields[key] = Bound(ScrubText(value!), MaxPending);
+        if (!string.IsNullOrWhiteSpace(value)) fields[key] = Bound(ScrubText(value!), 128);
     }
 
     private static bool IsSensitiveKey(string key)
