@@ -367,8 +367,7 @@ public sealed partial class AgentAuditSink
     private static string ScrubText(string value)
     {
         if (string.IsNullOrEmpty(value)) return value;
-        var single = value.Replace('\r', ' ').Replace('\n', ' ');
-        return single;
+        return value.Replace('\r', ' ').Replace('\n', ' ');
     }
 
     private static string Bound(string value, int maxChars) =>

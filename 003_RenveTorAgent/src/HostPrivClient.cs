@@ -64,11 +64,10 @@ public static class HostPrivClient
                 return new SasCommandResponse(PipeOk: true, CommandOk: true, AckReceived: false, Error: "empty_response");
             }
 
-            JsonObject? obj = null;
             // A reply that parses but is not a JSON object leaves obj null, so ok and sent fall
             // back to false. A field of the wrong type makes GetValue throw, which lands in the
             // generic catch with PipeOk false.
-            _ = JsonNode.Parse(line) is JsonObject parsed ? obj = parsed : (JsonObject?)null;
+            var obj = JsonNode.Parse(line) as JsonObject;
             var ok = obj?["ok"]?.GetValue<bool>() ?? false;
             var sent = obj?["sent"]?.GetValue<bool>() ?? false;
             var error = obj?["error"]?.GetValue<string>();
