@@ -42,7 +42,7 @@ internal sealed class NoOpPluginHostManager : IPluginHostManager
     public Task<JsonElement?> CallMethodAsync(string method, JsonNode? @params = null, CancellationToken ct = default)
         => Task.FromResult<JsonElement?>(null);
 
-    // agent#317 : pas de host démarré → aucun plugin chargé, rien à décharger.
+    // Pas de host démarré → aucun plugin chargé, rien à décharger.
     public IReadOnlyList<string> GetLoadedPluginIds() => Array.Empty<string>();
     public IReadOnlyList<string> GetInstalledPluginIds() => Array.Empty<string>();
     public Task<bool> UnloadAsync(string? pluginId = null, bool all = false, CancellationToken ct = default)

@@ -281,7 +281,7 @@ public sealed class PluginManifestScanner
                 var item = l.TrimStart();
                 // Stops at the first line that is not a list item, so keys that follow tools: at
                 // deeper indentation are not read as tools.
-                if (!item.StartsWith("- ")) break; // E16 : plus d'élément sous tools → on arrête (pas de capture hors bloc)
+                if (!item.StartsWith("- ")) break; // Plus d'élément sous tools → on arrête (pas de capture hors bloc)
                 // Item start: "- name: ..." (name on the first line) or "- name_only"
                 var after = item[2..].Trim();
                 var namedItem = Regex.Match(after, @"^name\s*:\s*[""']?(?<n>[^\s""'#]+)[""']?\s*$");
