@@ -64,13 +64,13 @@ namespace RenveTor.Agent
 
         private void Write(string level, string msg)
         {
-            var ts = $"[{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}Z] [{level}] {msg}";
+            var line = $"[{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}Z] [{level}] {msg}";
             lock (_lock)
             {
-                if (_writeToConsole) Console.WriteLine(ts);
+                if (_writeToConsole) Console.WriteLine(line);
                 // A failing file write is swallowed so logging never throws. After Dispose the
                 // writer is null and only the console output remains.
-                try { _fileWriter?.WriteLine(ts); } catch { }
+                try { _fileWriter?.WriteLine(line); } catch { }
             }
         }
 
