@@ -316,7 +316,7 @@ public sealed class CimClient : IDisposable
     // chaque appel attend au plus 1 s et le cumul des attentes est borné par le budget total.
     private IEnumerable<IWbemClassObject> EnumerateQuery(string wql)
     {
-        const int queryFlags = 0x30; // WBEM_FLAG_FORWARD_ONLY | WBEM_FLAG_RETURN_IMMEDIATELY
+        const int queryFlags = WmiInterop.WBEM_FLAG_FORWARD_ONLY | WmiInterop.WBEM_FLAG_RETURN_IMMEDIATELY;
 
         WmiInterop.Check(_services.ExecQuery(WqlDialect, wql, queryFlags, 0, out nint enumPtr), $"IWbemServices.ExecQuery({wql})");
 
@@ -325,7 +325,6 @@ public sealed class CimClient : IDisposable
         // The enumerator is a proxy of its own: with explicit credentials it needs their blanket too.
         if (_credential is not null) SetRemoteProxyBlanket(enumResult, _credential);
 
-        const int wbemS_TimedOut = 0x00040004;
         const int wbemE_InvalidClass = unchecked((int)0x80041010);
 
         bool bounded = _operationTimeout is { } limit && limit > TimeSpan.Zero;
@@ -342,7 +341,7 @@ public sealed class CimClient : IDisposable
         {
             int hr = enumResult.Next(perCallTimeout, 1u, buffer, out uint returned);
 
-            if (hr == wbemS_TimedOut)
+            if (hr == WmiInterop.WBEM_S_TIMEDOUT)
             {
                 // The full per-call wait is added for each timeout, e.g. a 5 s budget is used up
                 // after 5 timed-out calls of 1000 ms.

@@ -40,9 +40,9 @@ public sealed class CimMethodCallResult
             return new CimMethodCallResult(dictionary);
         }
 
-        // 64 restricts the enumeration to non-system properties, so values such as __PATH do not
-        // appear in the out parameters.
-        int rc = outParams.BeginEnumeration(64);
+        // WBEM_FLAG_NONSYSTEM_ONLY restricts the enumeration to non-system properties, so values such
+        // as __PATH do not appear in the out parameters.
+        int rc = outParams.BeginEnumeration(WmiInterop.WBEM_FLAG_NONSYSTEM_ONLY);
         if (rc < 0)
         {
             return new CimMethodCallResult(dictionary);

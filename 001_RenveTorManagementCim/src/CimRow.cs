@@ -133,7 +133,7 @@ public sealed class CimRow : IDisposable
 
     private static void ReadProperties(IWbemClassObject obj, Dictionary<string, object?> dst)
     {
-        int rc = obj.BeginEnumeration(64);
+        int rc = obj.BeginEnumeration(WmiInterop.WBEM_FLAG_NONSYSTEM_ONLY);
         if (rc < 0)
         {
             return;
