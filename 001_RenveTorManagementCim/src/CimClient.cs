@@ -418,7 +418,7 @@ public sealed class CimClient : IDisposable
         // Wrap gave the SpawnInstance reference to instance, so the action takes one of its own
         // for the release below.
         if (psIn != 0) Marshal.AddRef(psIn);
-        nint ii = RunWithDeadline(() =>
+        nint psOut = RunWithDeadline(() =>
         {
             try
             {
@@ -441,7 +441,7 @@ public sealed class CimClient : IDisposable
         GC.KeepAlive(instance);
 
         // A null out-pointer yields an empty result whose ReturnValue is 0.
-        return CimMethodCallResult.From(WmiInterop.Wrap<IWbemClassObject>(ii));
+        return CimMethodCallResult.From(WmiInterop.Wrap<IWbemClassObject>(psOut));
     }
 
     private static void SetLocalProxyBlanket(IWbemServices services)
