@@ -123,12 +123,12 @@ internal static class VariantConvert
                     for (int k = 0; k < count; k++)
                     {
                         int idx = lb + k;
-                        nint pDisp = 0;
-                        if (WmiInterop.SafeArrayGetElement(psa, in idx, (nint)(&pDisp)) < 0 || pDisp == 0) { continue; }
-                        CimRow? row = CimRow.FromEmbedded(pDisp);
+                        nint pUnk = 0;
+                        if (WmiInterop.SafeArrayGetElement(psa, in idx, (nint)(&pUnk)) < 0 || pUnk == 0) { continue; }
+                        CimRow? row = CimRow.FromEmbedded(pUnk);
                         // The element is an AddRef'd copy of the interface, so it is released once
                         // FromEmbedded has read it.
-                        _ = Marshal.Release(pDisp);
+                        _ = Marshal.Release(pUnk);
                         if (row != null) { arr[kept++] = row; }
                     }
                     // When no element was dropped, the buffer is returned as is; otherwise it is
