@@ -120,7 +120,7 @@ public static class ProxyTargetRegistry
             || targets.ValueKind != JsonValueKind.Array)
             return Array.Empty<ProxyTargetConfig>();
 
-        var out_ = new List<ProxyTargetConfig>();
+        var configs = new List<ProxyTargetConfig>();
         var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in targets.EnumerateArray())
         {
@@ -132,9 +132,9 @@ public static class ProxyTargetRegistry
             // the lookup in Resolve.
             if (!ids.Add(target.Id))
                 throw new InvalidOperationException($"target duplique dans proxy-targets.json: '{target.Id}'.");
-            out_.Add(target);
+            configs.Add(target);
         }
-        return out_;
+        return configs;
     }
 
     private static ProxyTargetConfig ParseTarget(JsonElement item)
@@ -226,9 +226,9 @@ public static class ProxyTargetRegistry
         if (arr.ValueKind != JsonValueKind.Array)
             throw new ArgumentException("allowedPorts invalide dans proxy-targets.json.");
 
-        foreach (var item2 in arr.EnumerateArray())
+        foreach (var element in arr.EnumerateArray())
         {
-            if (item2.ValueKind != JsonValueKind.Number || !item2.TryGetInt32(out var port))
+            if (element.ValueKind != JsonValueKind.Number || !element.TryGetInt32(out var port))
                 throw new ArgumentException("allowedPorts invalide dans proxy-targets.json.");
             if (port < 1 || port > 65535)
                 throw new ArgumentException("allowedPorts hors plage dans proxy-targets.json.");
