@@ -9,7 +9,7 @@ namespace RenveTor.Agent;
 
 public sealed partial class MessageRouter : IDisposable
 {
-    // ── Phase D5 : unattended:stop — l'opérateur termine proprement une session unattended ──
+    // ── unattended:stop — l'opérateur termine proprement une session unattended ──
     private void OnUnattendedStop(JsonElement root)
     {
         try
@@ -37,7 +37,7 @@ public sealed partial class MessageRouter : IDisposable
         }
     }
 
-    // ── R5-shadow/B5 : émet rds:shadow_mode ──
+    // ── Émet rds:shadow_mode ──
     private void EmitShadowMode(string mode, int port)
     {
         var obj = new JsonObject
@@ -55,7 +55,7 @@ public sealed partial class MessageRouter : IDisposable
         _send(SerializeJsonObject(obj));
     }
 
-    // ── Phase 11 : rds:shadow_stop — l'opérateur ferme explicitement une session shadow ──
+    // ── rds:shadow_stop — l'opérateur ferme explicitement une session shadow ──
     private void OnRdsShadowStop(JsonElement root)
     {
         try
@@ -186,7 +186,7 @@ public sealed partial class MessageRouter : IDisposable
         }));
     }
 
-    // Phase 10 : rds:select_session — sélection de la session cible côté agent
+    // rds:select_session — sélection de la session cible côté agent
     // avant le spawn du helper shadow. Respawn du Helper dans cette session ;
     // la prochaine rds:start utilisera cette session.
     private void OnRdsSelectSession(JsonElement root)
@@ -232,7 +232,7 @@ public sealed partial class MessageRouter : IDisposable
         _send(SerializePayload(new SupportDecisionPayload("support:decision", approved)));
     }
 
-    // ── Handler access:request (Phase 8 multi-niveaux) ──
+    // ── Handler access:request ──
     // Dispatch selon level :
     //   - view / control     → HandleViewOrControlAccessAsync
     //   - privacyScreen      → consentement (si la politique l'exige) + Agent.Helper privacy.start
@@ -304,7 +304,7 @@ public sealed partial class MessageRouter : IDisposable
         }
     }
 
-    // ── Handler access:stop (Phase 8 multi-niveaux) ──
+    // ── Handler access:stop ──
     // L'opérateur arrête un niveau en cours. Seuls privacyScreen et localInputBlock
     // sont stoppables côté host ; view/control sont subordonnés au shadow/RDS.
     private async Task OnAccessStopAsync(JsonElement root)
@@ -658,7 +658,7 @@ public sealed partial class MessageRouter : IDisposable
         return fallback;
     }
 
-    // ── Phase D2 : trace:start — l'opérateur active la capture de trace ──
+    // ── trace:start — l'opérateur active la capture de trace ──
     private void HandleTraceStart(JsonElement root)
     {
         // Lit la politique de trace.
@@ -811,7 +811,7 @@ public sealed partial class MessageRouter : IDisposable
         _subscriptions.HandleUnsubscribe(topic);
     }
 
-    // ── Phase 10 Chat ────────────────────────────────────────────────────────
+    // ── Chat ────────────────────────────────────────────────────────
 
     private void OnChat(JsonElement root)
     {
@@ -823,7 +823,7 @@ public sealed partial class MessageRouter : IDisposable
         TrayServer?.PushChat(from ?? "operator", "Opérateur", text ?? "");
     }
 
-    // ── Phase 10 Elevation ───────────────────────────────────────────────────
+    // ── Elevation ───────────────────────────────────────────────────
 
     private async Task OnElevationRequestAsync(JsonElement root)
     {

@@ -114,7 +114,7 @@ public sealed partial class MessageRouter : IDisposable
     private readonly FileTransferManager? _fileTransfer;
     private readonly static bool E2eEnabledSetting = EnvFlag("RWS_E2E_ENCRYPTION", defaultValue: true);
     private static readonly bool SecureDesktopCaptureEnabled;
-    // Phase F3 — buffer du dernier video:start payload (clés exportées,
+    // Buffer du dernier video:start payload (clés exportées,
     // session parameters) pour rejouer au subscribe tardif d'un opérateur.
     private byte[]? _lastVideoStartJson;
     private readonly object _videoSubscribersLock = new();
@@ -141,7 +141,7 @@ public sealed partial class MessageRouter : IDisposable
     private const byte VbFlagKeyframe = 1;
     private const byte VbFlagEncrypted = 2;
 
-    // ── FanOut gate global (P3.1) ────────────────────────────────────────────
+    // ── FanOut gate global ────────────────────────────────────────────
     // Limite le nombre de tool.request lourds (winevent client.log, winfo scan
     // complet) exécutés simultanément.
     // Évite qu'un opérateur scriptant déclenche N× simultanés.
@@ -221,7 +221,7 @@ public sealed partial class MessageRouter : IDisposable
         _dispatcher = dispatcher;
         _pluginHost = pluginHost;
         _helper = helper;
-        _psHost = psHost; // MUX_V2 phase 8 : client helper optionnel pour PS IPC
+        _psHost = psHost; // client helper optionnel pour PS IPC
         _audit = audit;
         _webRtcBridge = webRtcBridge;
         // Tunnel frames prefer the reliable channel; otherwise they go over the plain binary send
@@ -249,14 +249,14 @@ public sealed partial class MessageRouter : IDisposable
             {
                 _send(SerializeJsonObject(new JsonObject { ["type"] = "webrtc:state", ["operatorId"] = opId, ["state"] = state }));
             };
-            // F4 — déclenché par le bridge quand un NALU NON-clé est droppé par
-            // kill-switch P8 (out visible) ou timeout SendQueue (stuck). Le
+            // Déclenché par le bridge quand un NALU NON-clé est droppé par
+            // kill-switch (out visible) ou timeout SendQueue (stuck). Le
             // decoder opérateur (H264 / VP9) ne récupère pas de manière autonome
             // depuis une seq corrompue → il FREEZE tant qu'un IDR n'arrive pas.
             // Sans ce callback, le freeze peut durer jusqu'à GOP=2s.
             _webRtcBridge.OnKeyframeRequest += (reason, _) =>
             {
-                // Phase 2 audit P1 — coalescence FKF. Un opérateur qui
+                // Coalescence FKF. Un opérateur qui
                 // timeout-loop (connexion lente) déclenche N requêtes en
                 // rafale → sans coalescence, l'agent appelle N× video.keyframe
                 // sur le helper SYSTEM qui re-emit N× SPS/PPS → bande passante
@@ -270,7 +270,7 @@ public sealed partial class MessageRouter : IDisposable
                 // request at t=150 ms after the last one is dropped, one at t=210 ms goes through.
                 if (now - last < KeyframeCoalesceTicks) return; // skip silencieux
                 Interlocked.Exchange(ref _lastKeyframeRequestTicks, now);
-                // MUX_V2 §12 — keyframe demandé au processus propriétaire de la capture vidéo.
+                // Keyframe demandé au processus propriétaire de la capture vidéo.
                 if (!VideoClient.IsReady) return;
                 _log.Info($"[router] keyframe.request ({reason}) → video.keyframe ({(ReferenceEquals(VideoClient, _helper) ? "Helper" : "VideoHost")})");
                 _ = VideoClient.CallAsync("video.keyframe", null).ContinueWith(t =>
@@ -365,7 +365,7 @@ public sealed partial class MessageRouter : IDisposable
         if (eventName == "video.start") UpdateVideoStreamingState(source, true);
         if (eventName == "video.end") UpdateVideoStreamingState(source, false);
 
-        // MUX_V2 phase 11 — chemin BINAIRE pour video.chunk : si on a un
+        // Chemin BINAIRE pour video.chunk : si on a un
         // _sendBinary délégué, on construit un frame VIDEO_BIN_V1 directement
         // et on l'envoie SANS JSON + base64. Réduit la charge CPU + bande
         // passante de ~33 % sur l'envoi. Fallback JSON pour event video.end
@@ -384,7 +384,7 @@ public sealed partial class MessageRouter : IDisposable
 
                 if (base64 != null)
                 {
-                    // P1/P7d : push brut côté WebRTC (NALU<->RTP via Pion).
+                    // Push brut côté WebRTC (NALU<->RTP via Pion).
                     if (_webRtcBridge?.IsConnected == true)
                     {
                         try
@@ -444,7 +444,7 @@ public sealed partial class MessageRouter : IDisposable
                 ["type"] = wireType,
                 ["data"] = ToJsonNode(data),
             });
-            // Phase F3 : cache le dernier payload start pour le rejouer
+            // Cache le dernier payload start pour le rejouer
             // aux opérateurs qui rejoignent tard. Sans ça, l'opérateur sort du
             // subscribe avec _videoOps[opId].cfg = {} → renegotiate skip (cfg.keyframeKey null).
             if (eventName == "video.start")
@@ -465,7 +465,7 @@ public sealed partial class MessageRouter : IDisposable
         if (IsDuplicateVideoChunkFrame(tsUs, keyframe)) return;
         try
         {
-            // P1/P7d : push brut côté WebRTC.
+            // Push brut côté WebRTC.
             if (_webRtcBridge?.IsConnected == true)
             {
                 try
@@ -671,7 +671,7 @@ public sealed partial class MessageRouter : IDisposable
                 await OnDisplayResolutionAsync(msgType, root).ConfigureAwait(false);
                 break;
 
-            // MUX_V2 §12 — sélection du processus vidéo : opt-in opérateur/UI.
+            // Sélection du processus vidéo : opt-in opérateur/UI.
             case "videohost:set":
                 OnVideoHostSet(root);
                 break;
@@ -680,7 +680,7 @@ public sealed partial class MessageRouter : IDisposable
                 OnVideoHostStatus();
                 break;
 
-            // F9.2 — WebRTC côté hub↔agent (relais signaling legacy → bridge C#).
+            // WebRTC côté hub↔agent (relais signaling legacy → bridge C#).
             case "webrtc:request":
                 await OnWebRtcRequestAsync(root).ConfigureAwait(false);
                 break;
@@ -694,7 +694,7 @@ public sealed partial class MessageRouter : IDisposable
                 await OnWebRtcCloseAsync(root).ConfigureAwait(false);
                 break;
 
-            // RDP-V2 §4 — tunnel TCP 3389.
+            // Tunnel TCP 3389.
             case "rdp:close":
             case "rdp:open":
             case "rdp:data":
@@ -708,7 +708,7 @@ public sealed partial class MessageRouter : IDisposable
                 OnRdpCloseSession(root);
                 break;
 
-            // F3 — live panels : subscribe/unsubscribe routés en local (pas relayés
+            // Live panels : subscribe/unsubscribe routés en local (pas relayés
             // vers le Helper). On s'appuie sur _subscriptions maintenu côté agent.
             case "live:panel:subscribe":
                 OnPanelSubscribe(root);
@@ -727,7 +727,6 @@ public sealed partial class MessageRouter : IDisposable
                 await OnAccessStopAsync(root).ConfigureAwait(false);
                 break;
 
-            // ── Lot reste : handlers ajoutés ─────────────
             case "agent:credential_key_request":
                 OnCredentialKeyRequest(root);
                 break;
@@ -778,7 +777,7 @@ public sealed partial class MessageRouter : IDisposable
                 await OnClipboardSetAsync(root).ConfigureAwait(false);
                 break;
 
-            // ── FT-V2 §6 — control plane du file transfer ─────────────────
+            // ── Control plane du file transfer ─────────────────
             // Le payload binaire arrive via HandleBinary(frame). Ici on traite les
             // messages texte FT (file:done/offer/error/request/ack/resume/cancel).
             case "file:done":
