@@ -543,9 +543,9 @@ public sealed partial class MessageRouter : IDisposable
 
         // The comparison is exact and ordinal, so differences in case or spacing in the suite name
         // refuse the handshake.
-        if (!string.Equals(suite, "ECDH-P256+HKDF-SHA256+A256GCM", StringComparison.Ordinal))
+        if (!string.Equals(suite, E2eCrypto.Suite, StringComparison.Ordinal))
         {
-            _log.Warn($"[e2e] suite incompatible (op={suite}, agent={"ECDH-P256+HKDF-SHA256+A256GCM"}) — handshake refusé, flux clair.");
+            _log.Warn($"[e2e] suite incompatible (op={suite}, agent={E2eCrypto.Suite}) — handshake refusé, flux clair.");
             return;
         }
 
@@ -574,7 +574,7 @@ public sealed partial class MessageRouter : IDisposable
             _send(SerializeJsonObject(new JsonObject
             {
                 ["type"] = "e2e:key",
-                ["suite"] = "ECDH-P256+HKDF-SHA256+A256GCM",
+                ["suite"] = E2eCrypto.Suite,
                 ["pub"] = agentPub,
                 ["salt"] = salt
             }));
@@ -637,7 +637,7 @@ public sealed partial class MessageRouter : IDisposable
         if (e2e != null && e2e.IsEstablished)
         {
             // Capacité max : 10 (header) + payload.Length + 28 (AEAD nonce+tag overhead)
-            var capacityMax = 10 + payload.Length + 28;
+            var capacityMax = 10 + payload.Length + E2eCrypto.FrameOverheadBytes;
             var buf = ArrayPool<byte>.Shared.Rent(capacityMax);
             // A negative length means encryption failed. The rented buffer is then returned to the
             // pool and the frame is rebuilt in plain form, with flag 0x02 cleared.
@@ -668,8 +668,8 @@ public sealed partial class MessageRouter : IDisposable
         byte flags = 0;
         // Bit 0x01 marks a keyframe and bit 0x02 marks an encrypted payload. Both can be set on
         // the same frame.
-        if (keyframe) flags |= 0x01;
-        if (encrypted) flags |= 0x02;
+        if (keyframe) flags |= VbFlagKeyframe;
+        if (encrypted) flags |= VbFlagEncrypted;
         frame[3] = flags;
         // The timestamp is written as 48 bits, big-endian, in bytes 4 to 9. Bits above bit 47 are
         // dropped. For example, tsUs = 0x0123456789AB gives the bytes 01 23 45 67 89 AB, and tsUs
