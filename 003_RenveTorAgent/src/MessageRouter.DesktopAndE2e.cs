@@ -217,13 +217,13 @@ public sealed partial class MessageRouter : IDisposable
                 await Task.Delay(500).ConfigureAwait(false);
                 // Capture is restarted with fixed settings on monitor 0, whatever settings were
                 // used before.
-                JsonObject VirtualDisplayPostCaptureStop = new()
+                JsonObject captureParams = new()
                 {
                     ["fps"] = 25, ["maxWidth"] = 1920, ["bitrate"] = 4000,
                     ["codec"] = "h264", ["mode"] = "fmp4",
                     ["monitorIndex"] = 0, ["binaryVideo"] = true
                 };
-                var res = await _helper.CallAsync("capture.start", VirtualDisplayPostCaptureStop).ConfigureAwait(false);
+                var res = await _helper.CallAsync("capture.start", captureParams).ConfigureAwait(false);
                 // If "started" is missing from the helper reply, restored is reported as false.
                 var restarted = res.TryGetProperty("started", out var rEl) && rEl.GetBoolean();
                 _send(SerializeJsonObject(new JsonObject
@@ -651,13 +651,13 @@ public sealed partial class MessageRouter : IDisposable
             ArrayPool<byte>.Shared.Return(buf);
         }
 
-        var payloadLen = 10 + payload.Length;
+        var frameLength = 10 + payload.Length;
         // This also rents an array of at least the requested length. With a 1000-byte payload,
         // totalLength is 1010, however large plainBuf turns out to be.
-        var plainBuf = ArrayPool<byte>.Shared.Rent(payloadLen);
+        var plainBuf = ArrayPool<byte>.Shared.Rent(frameLength);
         WriteVideoChunkHeader(plainBuf, tsUs, keyframe, encrypted: false);
         payload.CopyTo(plainBuf.AsSpan(10, payload.Length));
-        return (plainBuf, payloadLen);
+        return (plainBuf, frameLength);
     }
 
     private static void WriteVideoChunkHeader(Span<byte> frame, long tsUs, bool keyframe, bool encrypted)

@@ -330,7 +330,7 @@ public sealed partial class MessageRouter : IDisposable
                 var resp = await _helper.CallAsync("privacy.stop").ConfigureAwait(false);
                 // The state reports "denied" when stopping fails, so the requester can tell that
                 // the screen may still be up.
-                bool ok = resp.TryGetProperty("ok", out var ok2) && ok2.ValueKind == JsonValueKind.True;
+                bool ok = resp.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.True;
                 _send(SerializeJsonObject(new JsonObject
                 {
                     ["type"]      = "access:decision",
@@ -343,7 +343,7 @@ public sealed partial class MessageRouter : IDisposable
             else // localInputBlock
             {
                 var resp = await _helper.CallAsync("inputBlock.stop").ConfigureAwait(false);
-                bool ok = resp.TryGetProperty("ok", out var ok2) && ok2.ValueKind == JsonValueKind.True;
+                bool ok = resp.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.True;
                 _send(SerializeJsonObject(new JsonObject
                 {
                     ["type"]      = "access:decision",
@@ -372,7 +372,7 @@ public sealed partial class MessageRouter : IDisposable
     // "never" : accordé sans invite ; sinon consent.request au Helper, délai selon la politique.
     private async Task HandleViewOrControlAccessAsync(
         string level,
-        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) policy,
         JsonElement? operatorEl)
     {
         var mode = level == "control" ? policy.Allowed : policy.Effective;
@@ -429,7 +429,7 @@ public sealed partial class MessageRouter : IDisposable
     // ── privacyScreen / localInputBlock : Helper IPC direct ──
     private async Task HandlePrivacyOrInputBlockAsync(
         string level,
-        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) policy,
         JsonElement? operatorEl,
         string requestedBy)
     {
@@ -508,17 +508,17 @@ public sealed partial class MessageRouter : IDisposable
             }));
             return;
         }
-        // The local is reused for the opposite meaning. It ends up true only when policy requires
+        // privacyScreenMissing ends up true only when policy requires
         // a privacy screen and none is active, and in that case the request is denied. If policy
         // does not require it, the status call is never made.
-        bool inputAllowed = policy.BlockRequiresPrivacy;
-        if (inputAllowed)
+        bool privacyScreenMissing = policy.BlockRequiresPrivacy;
+        if (privacyScreenMissing)
         {
             // A failed privacy.status call counts as inactive, so with BlockRequiresPrivacy set, a
             // Helper error leads to a privacy_screen_required denial rather than a block.
-            inputAllowed = !await IsPrivacyScreenActiveAsync().ConfigureAwait(false);
+            privacyScreenMissing = !await IsPrivacyScreenActiveAsync().ConfigureAwait(false);
         }
-        if (inputAllowed)
+        if (privacyScreenMissing)
         {
             _send(SerializeJsonObject(new JsonObject
             {
@@ -549,11 +549,11 @@ public sealed partial class MessageRouter : IDisposable
 
         // The Helper is asked to release the input block on its own after 900 s (15 min), half the
         // privacy screen's 1800 s.
-        var resp2 = await _helper.CallAsync("inputBlock.start", new JsonObject
+        var inputBlockResp = await _helper.CallAsync("inputBlock.start", new JsonObject
         {
             ["ttlSeconds"] = 900,  // 15 min hard cap safety
         }).ConfigureAwait(false);
-        bool inputOk = resp2.TryGetProperty("ok", out var inputOkEl) && inputOkEl.ValueKind == JsonValueKind.True;
+        bool inputOk = inputBlockResp.TryGetProperty("ok", out var inputOkEl) && inputOkEl.ValueKind == JsonValueKind.True;
         _send(SerializeJsonObject(new JsonObject
         {
             ["type"]      = "access:decision",
@@ -571,7 +571,7 @@ public sealed partial class MessageRouter : IDisposable
     /// </summary>
     private async Task<bool> RequestConsentIfNeededAsync(
         string level,
-        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) policy,
         JsonElement? operatorEl)
     {
         // The comparison ignores case, but the dispatcher's switch matches "privacyScreen"
@@ -587,7 +587,7 @@ public sealed partial class MessageRouter : IDisposable
     // consent.request au Helper ; renvoie sa décision ("approved", "denied", "timeout"...).
     private async Task<string> AskConsentAsync(
         string level,
-        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) policy,
         JsonElement? operatorEl)
     {
         var p = new JsonObject
@@ -675,7 +675,7 @@ public sealed partial class MessageRouter : IDisposable
 
         // The operator's bodies request is passed along together with the policy's allowBodies, so
         // it is _trace.Start that reconciles the two.
-        bool rowBodies = root.TryGetProperty("bodies", out var bEl) && bEl.ValueKind == JsonValueKind.True;
+        bool bodiesRequested = root.TryGetProperty("bodies", out var bEl) && bEl.ValueKind == JsonValueKind.True;
         string? filterType = root.TryGetProperty("filter", out var fEl) &&
                              fEl.ValueKind == JsonValueKind.Object &&
                              fEl.TryGetProperty("type", out var ftEl) &&
@@ -688,7 +688,7 @@ public sealed partial class MessageRouter : IDisposable
             ? tEl.GetInt32()
             : 0;
 
-        _trace.Start(rowBodies, filterType, ttlMs, allowBodies);
+        _trace.Start(bodiesRequested, filterType, ttlMs, allowBodies);
     }
 
     /// <summary>
@@ -741,7 +741,7 @@ public sealed partial class MessageRouter : IDisposable
     /// Lit la politique d'accès depuis l'instantané <see cref="HostEnforcementPolicy"/>.
     /// Équivaut à <c>HostEnforcementPolicy.AsAccessTuple</c>.
     /// </summary>
-    private (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) ReadAccessPolicyFromRegistry()
+    private (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) ReadAccessPolicyFromRegistry()
     {
         var (view, control, timeout, action, privacy, privacyConsent, block, (blockRequiresPrivacy, powerHold)) = _hostPolicy.AsAccessTuple();
         return (view, control, timeout, action, privacy, privacyConsent, block, blockRequiresPrivacy, powerHold);

@@ -21,8 +21,8 @@ public sealed partial class MessageRouter : IDisposable
                         (body.TryGetProperty("requestId", out var rid) ? rid.GetString() : null) ??
                         (body.TryGetProperty("jobId", out var jid) ? jid.GetString() : null) ?? "";
 
-        var tool = (body.TryGetProperty("tool", out var tn) ? tn.GetString() : null) ??
-                   (body.TryGetProperty("toolName", out var tn2) ? tn2.GetString() : null) ?? "";
+        var tool = (body.TryGetProperty("tool", out var toolEl) ? toolEl.GetString() : null) ??
+                   (body.TryGetProperty("toolName", out var toolNameEl) ? toolNameEl.GetString() : null) ?? "";
 
         var originalParams = body.TryGetProperty("params", out var p) ? p : default;
 
