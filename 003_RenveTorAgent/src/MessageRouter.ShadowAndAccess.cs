@@ -602,8 +602,7 @@ public sealed partial class MessageRouter : IDisposable
 
         var resp = await _helper.CallAsync("consent.request", p).ConfigureAwait(false);
         // A missing decision property, or a null string in it, counts as "denied".
-        string decision = resp.TryGetProperty("decision", out var dec) ? dec.GetString() ?? "denied" : "denied";
-        return decision;
+        return resp.TryGetProperty("decision", out var dec) ? dec.GetString() ?? "denied" : "denied";
     }
 
     /// <summary>
