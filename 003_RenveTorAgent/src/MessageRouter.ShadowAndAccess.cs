@@ -9,7 +9,7 @@ namespace RenveTor.Agent;
 
 public sealed partial class MessageRouter : IDisposable
 {
-    // ── Phase D5 : unattended:stop — l'opérateur termine proprement une session unattended ──
+    // ── unattended:stop — l'opérateur termine proprement une session unattended ──
     private void OnUnattendedStop(JsonElement root)
     {
         try
@@ -37,7 +37,7 @@ public sealed partial class MessageRouter : IDisposable
         }
     }
 
-    // ── R5-shadow/B5 : émet rds:shadow_mode ──
+    // ── Émet rds:shadow_mode ──
     private void EmitShadowMode(string mode, int port)
     {
         var obj = new JsonObject
@@ -55,7 +55,7 @@ public sealed partial class MessageRouter : IDisposable
         _send(SerializeJsonObject(obj));
     }
 
-    // ── Phase 11 : rds:shadow_stop — l'opérateur ferme explicitement une session shadow ──
+    // ── rds:shadow_stop — l'opérateur ferme explicitement une session shadow ──
     private void OnRdsShadowStop(JsonElement root)
     {
         try
@@ -186,7 +186,7 @@ public sealed partial class MessageRouter : IDisposable
         }));
     }
 
-    // Phase 10 : rds:select_session — sélection de la session cible côté agent
+    // rds:select_session — sélection de la session cible côté agent
     // avant le spawn du helper shadow. Respawn du Helper dans cette session ;
     // la prochaine rds:start utilisera cette session.
     private void OnRdsSelectSession(JsonElement root)
@@ -232,7 +232,7 @@ public sealed partial class MessageRouter : IDisposable
         _send(SerializePayload(new SupportDecisionPayload("support:decision", approved)));
     }
 
-    // ── Handler access:request (Phase 8 multi-niveaux) ──
+    // ── Handler access:request ──
     // Dispatch selon level :
     //   - view / control     → HandleViewOrControlAccessAsync
     //   - privacyScreen      → consentement (si la politique l'exige) + Agent.Helper privacy.start
@@ -304,7 +304,7 @@ public sealed partial class MessageRouter : IDisposable
         }
     }
 
-    // ── Handler access:stop (Phase 8 multi-niveaux) ──
+    // ── Handler access:stop ──
     // L'opérateur arrête un niveau en cours. Seuls privacyScreen et localInputBlock
     // sont stoppables côté host ; view/control sont subordonnés au shadow/RDS.
     private async Task OnAccessStopAsync(JsonElement root)
@@ -330,7 +330,7 @@ public sealed partial class MessageRouter : IDisposable
                 var resp = await _helper.CallAsync("privacy.stop").ConfigureAwait(false);
                 // The state reports "denied" when stopping fails, so the requester can tell that
                 // the screen may still be up.
-                bool ok = resp.TryGetProperty("ok", out var ok2) && ok2.ValueKind == JsonValueKind.True;
+                bool ok = resp.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.True;
                 _send(SerializeJsonObject(new JsonObject
                 {
                     ["type"]      = "access:decision",
@@ -343,7 +343,7 @@ public sealed partial class MessageRouter : IDisposable
             else // localInputBlock
             {
                 var resp = await _helper.CallAsync("inputBlock.stop").ConfigureAwait(false);
-                bool ok = resp.TryGetProperty("ok", out var ok2) && ok2.ValueKind == JsonValueKind.True;
+                bool ok = resp.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.True;
                 _send(SerializeJsonObject(new JsonObject
                 {
                     ["type"]      = "access:decision",
@@ -372,7 +372,7 @@ public sealed partial class MessageRouter : IDisposable
     // "never" : accordé sans invite ; sinon consent.request au Helper, délai selon la politique.
     private async Task HandleViewOrControlAccessAsync(
         string level,
-        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) policy,
         JsonElement? operatorEl)
     {
         var mode = level == "control" ? policy.Allowed : policy.Effective;
@@ -429,7 +429,7 @@ public sealed partial class MessageRouter : IDisposable
     // ── privacyScreen / localInputBlock : Helper IPC direct ──
     private async Task HandlePrivacyOrInputBlockAsync(
         string level,
-        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) policy,
         JsonElement? operatorEl,
         string requestedBy)
     {
@@ -508,17 +508,17 @@ public sealed partial class MessageRouter : IDisposable
             }));
             return;
         }
-        // The local is reused for the opposite meaning. It ends up true only when policy requires
+        // privacyScreenMissing ends up true only when policy requires
         // a privacy screen and none is active, and in that case the request is denied. If policy
         // does not require it, the status call is never made.
-        bool inputAllowed = policy.BlockRequiresPrivacy;
-        if (inputAllowed)
+        bool privacyScreenMissing = policy.BlockRequiresPrivacy;
+        if (privacyScreenMissing)
         {
             // A failed privacy.status call counts as inactive, so with BlockRequiresPrivacy set, a
             // Helper error leads to a privacy_screen_required denial rather than a block.
-            inputAllowed = !await IsPrivacyScreenActiveAsync().ConfigureAwait(false);
+            privacyScreenMissing = !await IsPrivacyScreenActiveAsync().ConfigureAwait(false);
         }
-        if (inputAllowed)
+        if (privacyScreenMissing)
         {
             _send(SerializeJsonObject(new JsonObject
             {
@@ -549,11 +549,11 @@ public sealed partial class MessageRouter : IDisposable
 
         // The Helper is asked to release the input block on its own after 900 s (15 min), half the
         // privacy screen's 1800 s.
-        var resp2 = await _helper.CallAsync("inputBlock.start", new JsonObject
+        var inputBlockResp = await _helper.CallAsync("inputBlock.start", new JsonObject
         {
             ["ttlSeconds"] = 900,  // 15 min hard cap safety
         }).ConfigureAwait(false);
-        bool inputOk = resp2.TryGetProperty("ok", out var inputOkEl) && inputOkEl.ValueKind == JsonValueKind.True;
+        bool inputOk = inputBlockResp.TryGetProperty("ok", out var inputOkEl) && inputOkEl.ValueKind == JsonValueKind.True;
         _send(SerializeJsonObject(new JsonObject
         {
             ["type"]      = "access:decision",
@@ -571,7 +571,7 @@ public sealed partial class MessageRouter : IDisposable
     /// </summary>
     private async Task<bool> RequestConsentIfNeededAsync(
         string level,
-        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) policy,
         JsonElement? operatorEl)
     {
         // The comparison ignores case, but the dispatcher's switch matches "privacyScreen"
@@ -587,7 +587,7 @@ public sealed partial class MessageRouter : IDisposable
     // consent.request au Helper ; renvoie sa décision ("approved", "denied", "timeout"...).
     private async Task<string> AskConsentAsync(
         string level,
-        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) policy,
+        (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) policy,
         JsonElement? operatorEl)
     {
         var p = new JsonObject
@@ -602,8 +602,7 @@ public sealed partial class MessageRouter : IDisposable
 
         var resp = await _helper.CallAsync("consent.request", p).ConfigureAwait(false);
         // A missing decision property, or a null string in it, counts as "denied".
-        string decision = resp.TryGetProperty("decision", out var dec) ? dec.GetString() ?? "denied" : "denied";
-        return decision;
+        return resp.TryGetProperty("decision", out var dec) ? dec.GetString() ?? "denied" : "denied";
     }
 
     /// <summary>
@@ -658,7 +657,7 @@ public sealed partial class MessageRouter : IDisposable
         return fallback;
     }
 
-    // ── Phase D2 : trace:start — l'opérateur active la capture de trace ──
+    // ── trace:start — l'opérateur active la capture de trace ──
     private void HandleTraceStart(JsonElement root)
     {
         // Lit la politique de trace.
@@ -675,7 +674,7 @@ public sealed partial class MessageRouter : IDisposable
 
         // The operator's bodies request is passed along together with the policy's allowBodies, so
         // it is _trace.Start that reconciles the two.
-        bool rowBodies = root.TryGetProperty("bodies", out var bEl) && bEl.ValueKind == JsonValueKind.True;
+        bool bodiesRequested = root.TryGetProperty("bodies", out var bEl) && bEl.ValueKind == JsonValueKind.True;
         string? filterType = root.TryGetProperty("filter", out var fEl) &&
                              fEl.ValueKind == JsonValueKind.Object &&
                              fEl.TryGetProperty("type", out var ftEl) &&
@@ -688,7 +687,7 @@ public sealed partial class MessageRouter : IDisposable
             ? tEl.GetInt32()
             : 0;
 
-        _trace.Start(rowBodies, filterType, ttlMs, allowBodies);
+        _trace.Start(bodiesRequested, filterType, ttlMs, allowBodies);
     }
 
     /// <summary>
@@ -741,7 +740,7 @@ public sealed partial class MessageRouter : IDisposable
     /// Lit la politique d'accès depuis l'instantané <see cref="HostEnforcementPolicy"/>.
     /// Équivaut à <c>HostEnforcementPolicy.AsAccessTuple</c>.
     /// </summary>
-    private (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int GpoMonitorIndex) ReadAccessPolicyFromRegistry()
+    private (string Effective, string Allowed, int TimeoutSeconds, string TimeoutAction, bool PrivacyAllowed, bool PrivacyConsentRequired, bool BlockAllowed, bool BlockRequiresPrivacy, int PowerHoldMaxMinutes) ReadAccessPolicyFromRegistry()
     {
         var (view, control, timeout, action, privacy, privacyConsent, block, (blockRequiresPrivacy, powerHold)) = _hostPolicy.AsAccessTuple();
         return (view, control, timeout, action, privacy, privacyConsent, block, blockRequiresPrivacy, powerHold);
@@ -811,7 +810,7 @@ public sealed partial class MessageRouter : IDisposable
         _subscriptions.HandleUnsubscribe(topic);
     }
 
-    // ── Phase 10 Chat ────────────────────────────────────────────────────────
+    // ── Chat ────────────────────────────────────────────────────────
 
     private void OnChat(JsonElement root)
     {
@@ -823,7 +822,7 @@ public sealed partial class MessageRouter : IDisposable
         TrayServer?.PushChat(from ?? "operator", "Opérateur", text ?? "");
     }
 
-    // ── Phase 10 Elevation ───────────────────────────────────────────────────
+    // ── Elevation ───────────────────────────────────────────────────
 
     private async Task OnElevationRequestAsync(JsonElement root)
     {
